@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using OBDEREN.Common.MethodParse;
+using OBDEREN.Common.Utils;
+using OBDEREN.Observables.Messaging;
+
+namespace OBDEREN.Observables.Background
+{
+    public class ExecutionObjectsChangedEventArgs : EventArgs
+    {
+        public IEnumerable<KeyValuePair<string, ObjectContainer<object, InvokeRequiredDelegate, InvokeDelegate>>> ExecutionObjects { get; }
+
+        public ExecutionObjectsChangedEventArgs(IEnumerable<KeyValuePair<string, ObjectContainer<object, InvokeRequiredDelegate, InvokeDelegate>>> executionObjects)
+        {
+            ExecutionObjects = executionObjects;
+        }
+    }
+
+    /// <summary>
+    /// One worker thread that runs queued jobs in order. A job polls IsCancellationPending to
+    /// stop early; an exception in a job is published as an Error and the next job runs.
+    /// </summary>
+    public class QueuedBackgroundWorker : MessagePublisher
+    {
+        private readonly Queue<Action> _queue = new Queue<Action>();
+        private readonly object _lock = new object();
+        private Thread _thread;
+        private volatile bool _cancel;
+        private volatile bool _busy;
+        private bool _disposed;
+        private double _currentIdleTime;
+
+        private readonly Dictionary<string, ObjectContainer<object, InvokeRequiredDelegate, InvokeDelegate>> _execObjects =
+            new Dictionary<string, ObjectContainer<object, InvokeRequiredDelegate, InvokeDelegate>>(StringComparer.OrdinalIgnoreCase);
+
+        public event EventHandler<ExecutionObjectsChangedEventArgs> ExecutionObjectsChangedEvent;
+
+        public bool IsCancellationPending => _cancel;
+
+        /// <summary>True while a job runs or waits in the queue.</summary>
+        public bool IsBusy
+        {
+            get { lock (_lock) return _busy || _queue.Count > 0; }
+        }
+
+        public bool WaitingForUserInput { get; private set; }
+
+        public bool RequestUserInput
+        {
+            set => WaitingForUserInput = value;
+        }
+
+        public IEnumerable<KeyValuePair<string, ObjectContainer<object, InvokeRequiredDelegate, InvokeDelegate>>> ExecObjects
+        {
+            get { lock (_execObjects) return _execObjects.ToList(); }
+        }
+
+        public void AddExecutionObject(string name, object obj) => AddExecutionObject(name, obj, null, null);
+
+        public void AddExecutionObject(string name, object obj, InvokeRequiredDelegate invokeRequired, InvokeDelegate invoke)
+        {
+            lock (_execObjects)
+                _execObjects[name] = new ObjectContainer<object, InvokeRequiredDelegate, InvokeDelegate>(obj, invokeRequired, invoke);
+            ExecutionObjectsChangedEvent?.Invoke(this, new ExecutionObjectsChangedEventArgs(ExecObjects));
+        }
+
+        public void RemoveExecutionObject(string name)
+        {
+            lock (_execObjects)
+                _execObjects.Remove(name);
+            ExecutionObjectsChangedEvent?.Invoke(this, new ExecutionObjectsChangedEventArgs(ExecObjects));
+        }
+
+        public void EnqueueActionRun(Action action) => Enqueue(action);
+
+        public void EnqueueRun(Func<bool> func) => Enqueue(() => func());
+
+        /// <summary>Runs func again and again, idle seconds apart, until cancelled.</summary>
+        public void EnqueueRun(Func<bool> func, TimeSpan idleTime)
+        {
+            Enqueue(() =>
+            {
+                _currentIdleTime = idleTime.TotalSeconds;
+                while (!_cancel)
+                {
+                    var start = DateTime.Now;
+                    func();
+                    while (!_cancel && (DateTime.Now - start).TotalSeconds < _currentIdleTime)
+                        Thread.Sleep(5);
+                }
+            });
+        }
+
+        /// <summary>Changes the idle time of the repeating job.</summary>
+        public void ChangeCurrentIdleTime(double seconds) => _currentIdleTime = seconds;
+
+        /// <summary>
+        /// Runs the command language over the lines of cmdOrFile (isCommand) or of the file it
+        /// names; periodic repeats the file until cancelled. testResult receives the result,
+        /// analyseCleanUp runs when a periodic run ends.
+        /// </summary>
+        public void EnqueueRunFromFile(string cmdOrFile, bool isCommand, Action analyseCleanUp = null,
+            Func<bool, bool> testResult = null, bool periodic = false)
+        {
+            Enqueue(() =>
+            {
+                var lines = isCommand ? cmdOrFile.Split('\n').Select(l => l.TrimEnd('\r')).ToArray() : File.ReadAllLines(cmdOrFile);
+                bool result;
+                do
+                {
+                    result = MethodProcessing.ExecuteLines(lines, ExecObjects,
+                        s => PublishMessage(MsgType.Info, s), s => PublishMessage(MsgType.Error, s), () => _cancel);
+                    testResult?.Invoke(result);
+                } while (periodic && !_cancel && result);
+                if (periodic) analyseCleanUp?.Invoke();
+            });
+        }
+
+        /// <summary>Stops the current job.</summary>
+        public void CancelAsync()
+        {
+            if (_busy) _cancel = true;
+        }
+
+        /// <summary>Drops the queue and stops the current job.</summary>
+        public void ClearQueueCancelAsync()
+        {
+            lock (_lock) _queue.Clear();
+            CancelAsync();
+        }
+
+        /// <summary>Drops the queue, stops the current job and waits up to timeout for it to end.</summary>
+        public bool ClearQueueCancelSync(TimeSpan timeout)
+        {
+            ClearQueueCancelAsync();
+            var end = DateTime.Now + timeout;
+            while (_busy && DateTime.Now < end)
+                Thread.Sleep(5);
+            return !_busy;
+        }
+
+        private void Enqueue(Action job)
+        {
+            lock (_lock)
+            {
+                if (_disposed) return;
+                _queue.Enqueue(job);
+                if (_thread == null)
+                {
+                    _thread = new Thread(Work) { IsBackground = true, Name = "QueuedBackgroundWorker" };
+                    _thread.Start();
+                }
+                Monitor.PulseAll(_lock);
+            }
+        }
+
+        private void Work()
+        {
+            while (true)
+            {
+                Action job;
+                lock (_lock)
+                {
+                    while (_queue.Count == 0 && !_disposed)
+                        Monitor.Wait(_lock);
+                    if (_disposed) return;
+                    job = _queue.Dequeue();
+                    _cancel = false;
+                    _busy = true;
+                }
+                try
+                {
+                    job();
+                }
+                catch (Exception ex)
+                {
+                    PublishMessage(MsgType.Error, "Background job failed: " + ex.Message);
+                }
+                finally
+                {
+                    _busy = false;
+                    _cancel = false;
+                }
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            ClearQueueCancelSync(TimeSpan.FromSeconds(2));
+            lock (_lock)
+            {
+                _disposed = true;
+                Monitor.PulseAll(_lock);
+            }
+            base.Dispose(disposing);
+        }
+    }
+}
