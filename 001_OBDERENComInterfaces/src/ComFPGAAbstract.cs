@@ -576,7 +576,7 @@ namespace OBDEREN.ComInterfaces {
                     default:
                         // Any other record type, e.g. an extended linear address record, stops the
                         // upload with an exception instead of returning false.
-                        throw new Exception($"record type '0X{hexLine.RecordType:X2}' not supported");
+                        throw new Exception($"record type '0X{(int)hexLine.RecordType:X2}' not supported");
                 }
 
                 // Progress in 10% steps by record count, e.g. record 25 of 100 gives 2, published

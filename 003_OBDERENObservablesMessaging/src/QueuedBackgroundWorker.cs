@@ -83,24 +83,25 @@ namespace OBDEREN.Observables.Background
         {
             Enqueue(() =>
             {
-                _currentIdleTime = idleTime.TotalSeconds;
+                Volatile.Write(ref _currentIdleTime, idleTime.TotalSeconds);
                 while (!_cancel)
                 {
                     var start = DateTime.Now;
                     func();
-                    while (!_cancel && (DateTime.Now - start).TotalSeconds < _currentIdleTime)
+                    while (!_cancel && (DateTime.Now - start).TotalSeconds < Volatile.Read(ref _currentIdleTime))
                         Thread.Sleep(5);
                 }
             });
         }
 
         /// <summary>Changes the idle time of the repeating job.</summary>
-        public void ChangeCurrentIdleTime(double seconds) => _currentIdleTime = seconds;
+        public void ChangeCurrentIdleTime(double seconds) => Volatile.Write(ref _currentIdleTime, seconds);
 
         /// <summary>
         /// Runs the command language over the lines of cmdOrFile (isCommand) or of the file it
-        /// names; periodic repeats the file until cancelled. testResult receives the result,
-        /// analyseCleanUp runs when a periodic run ends.
+        /// names; periodic repeats the file until cancelled or until a run fails (testResult's
+        /// answer, when given, is taken as the run's result). testResult receives each run's
+        /// result, analyseCleanUp runs when a periodic run ends.
         /// </summary>
         public void EnqueueRunFromFile(string cmdOrFile, bool isCommand, Action analyseCleanUp = null,
             Func<bool, bool> testResult = null, bool periodic = false)
@@ -113,7 +114,7 @@ namespace OBDEREN.Observables.Background
                 {
                     result = MethodProcessing.ExecuteLines(lines, ExecObjects,
                         s => PublishMessage(MsgType.Info, s), s => PublishMessage(MsgType.Error, s), () => _cancel);
-                    testResult?.Invoke(result);
+                    if (testResult != null) result = testResult(result);
                 } while (periodic && !_cancel && result);
                 if (periodic) analyseCleanUp?.Invoke();
             });
