@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Text;
 using System.Collections.Generic;
 using OBDEREN.Observables.Messaging;
-using OBDEREN.Observables.Interfaces;
 using OBDEREN.Observables;
 using OBDEREN.Common.Utils;
 
