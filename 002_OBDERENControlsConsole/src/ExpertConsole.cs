@@ -432,9 +432,9 @@ namespace OBDEREN.Controls.Console
             if (!isFiltered || logWrit)
             {
                 if (IsTimestamped)
-                    st = obsv.ToString(BaseObsVal.StringFormat.SingleLine | BaseObsVal.StringFormat.Timestamp);
+                    st = obsv.ToString(BaseObsVal.StringFormat.Name | BaseObsVal.StringFormat.TimeStamp);
                 else
-                    st = obsv.ToString(BaseObsVal.StringFormat.SingleLine);
+                    st = obsv.ToString(BaseObsVal.StringFormat.Name);
             }
             else
                 return;
