@@ -84,8 +84,18 @@ namespace OBDEREN.Testbench
             }
             if (Com.DefaultSlaveAddress != 0 && Com.DefaultSlaveAddress != 0xFF)
                 Com.SlaveAddress = Com.DefaultSlaveAddress;
-            if (!Com.EnableDeviceSerial(Com.DefaultSerMode))
+            // Auto keeps the interface's own serial mode; a mode the interface can't do fails the start.
+            var mode = Com.DefaultSerMode == ComBase.SerMode.Auto ? Com.DeviceSerial : Com.DefaultSerMode;
+            try
+            {
+                if (!Com.EnableDeviceSerial(mode))
+                    return false;
+            }
+            catch (NotSupportedException)
+            {
+                PublishMessage(MsgType.Error, "InitDefault: " + Com.GetType().Name + " doesn't support " + mode);
                 return false;
+            }
             if (Com.ReadBytes(0, 1) == null)
             {
                 PublishMessage(MsgType.Error, "InitDefault: the device doesn't answer over " + Com.DeviceSerial);

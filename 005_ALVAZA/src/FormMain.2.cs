@@ -17,7 +17,6 @@ using OBDEREN.MixedSignalDevices;
 using static OBDEREN.MixedSignalDevices.OBDEREN2947_8_9;
 using OBDEREN.Observables;
 using OBDEREN.Observables.Messaging;
-using SourceGrid;
 using OBDEREN.Controls.Plots;
 using OBDEREN.Testbench;
 using OBDEREN.Testbench.TbOBDEREN2947_8_9;

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using OBDEREN.Common.Forms;
 using OBDEREN.Common.Utils;
 using OBDEREN.ComInterfaces;
-using OBDEREN.ComInterfaces.ComBase;
+using static OBDEREN.ComInterfaces.ComBase;
 using OBDEREN.Controls.Alerts.AlertCtrl;
 using OBDEREN.Controls.Grids;
 using OBDEREN.Controls.Multimeter;
@@ -66,7 +66,7 @@ namespace ALVAZA
 
             //show first in histogram per default
             HistoSetChannel(nameof(Mem2947.AtomRegs.ADC1_Value), 0);
-            HistoSetChannel(nameof(Mem2947.AtomRegs.ADC2_Value), 0);
+            HistoSetChannel(nameof(Mem2947.AtomRegs.ADC2_Value), 1);
 
             HistoPlot.PlotControl.RemoveChannelsMenuItem();
             HistoPlot.PlotControl.RemoveTrackersMenuItem();
@@ -164,7 +164,7 @@ namespace ALVAZA
             // Parsing ignores case and tries AtomRegs first, so a name present in both enums maps
             // to AtomRegs. An unknown name returns false and leaves the slot and the plot
             // unchanged.
-            if (Enum.TryParse(channel, true, out Mem2949.AtomRegs tatomreg))
+            if (channel.TryParseEnum(new[] { _obderen294X.tAtomRegs }, out object tatomreg))
             {
                 _histoChannelObj[index] = tatomreg;
             }

@@ -537,11 +537,6 @@ namespace ALVAZA {
         /// </summary>
         private static readonly string[] _histoYKey = { "hy", "hy" };
 
-        private class histoObsVal {
-            public BaseObsVal obsVal;
-            public int index;
-        }
-
         #endregion
     }
 }

@@ -206,7 +206,7 @@ namespace ALVAZA
             byte slaveAddr = this._testbench.ComB.SlaveAddress;
             string port = con ? this._testbench.ComB.ComPort : this._notConnected;
             // SPI has no slave address, so the suffix is left out.
-            string addr = ser == ComBase.SerMode.Spi ? "" : $", slave address 0x{slaveAddr:X}";
+            string addr = ser == ComBase.SerMode.SPI ? "" : $", slave address 0x{slaveAddr:X}";
             string text = con ? $"Connected via {port} to device over {ser}{addr} ({this._testbench.ComB.GetType().Name})" : port;
             string label = con ? text : this._notConnected;
 

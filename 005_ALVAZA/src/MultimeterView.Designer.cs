@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using OBDEREN.Controls.Multimeter;
 
-namespace ALVAZA
+namespace OBDEREN.Controls.Multimeter
 {
     public partial class MultimeterView : UserControl
     {

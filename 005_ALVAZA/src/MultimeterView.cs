@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Windows.Forms;
 
-namespace ALVAZA
+namespace OBDEREN.Controls.Multimeter
 {
     public partial class MultimeterView : UserControl
     {
