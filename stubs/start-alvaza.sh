@@ -7,7 +7,7 @@
 # follows it (switching the stand-in when com= changed) until the last one exits.
 #   usage: stubs/start-alvaza.sh [device=OBDEREN2947|OBDEREN2948|OBDEREN2949] [com=DC590|MunBinIF|Munduino]
 #                                [expert=1] [define=A,B] [log=FILE]
-#   environment: STANDIN_OPTS (stand-in inputs, default "--current 1.5 --voltage 12"),
+#   environment: STANDIN_OPTS (stand-in inputs, default "--current 1.5 --voltage 5"),
 #                ALVAZA_PORT (default /dev/ttyUSB0), ALVAZA_FPGA_PORT (default /dev/ttyUSB1)
 set -u
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
@@ -15,7 +15,7 @@ SHIM=$ROOT/stubs/libptyioctl.so
 EXE=$ROOT/005_ALVAZA/bin/Debug/net48/ALVAZA.exe
 PORT=${ALVAZA_PORT:-/dev/ttyUSB0}
 FPGA_PORT=${ALVAZA_FPGA_PORT:-/dev/ttyUSB1}
-STANDIN_OPTS=${STANDIN_OPTS:---current 1.5 --voltage 12}
+STANDIN_OPTS=${STANDIN_OPTS:---current 1.5 --voltage 5}
 LOGDIR=$(mktemp -d /tmp/alvaza-standin.XXXXXX)
 TOKEN=$$.$RANDOM
 STANDIN_PIDS=()

@@ -261,7 +261,11 @@ namespace ALVAZA
 			}
 			MakeGridRegView();
 			InitMultimeter();
+			// Mono re-lays the drop-down out while Clear() detaches the update time box, which then keeps its
+			// parent but loses its text box; with layout suspended the re-added box is attached anew.
+			autoUpdateToolStripMenuItem.DropDown.SuspendLayout();
 			MakeAutoUpdateMenu();
+			autoUpdateToolStripMenuItem.DropDown.ResumeLayout();
 			InitOperationControl();
 			alerts.DeviceAccess = _obderen294X;
 
