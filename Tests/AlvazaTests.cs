@@ -218,13 +218,18 @@ namespace Tests
 			Assert.Equal("not connected", Status);
 		}
 
-		[Fact] // 6, 7, 10, 14
-		public void HistogramThresholdTbcAndReports()
+		[Fact] // 6, 7, 8 (ARA over I2C), 10, 14
+		public void HistogramThresholdAraTbcAndReports()
 		{
 			StandIn("dc590", 52);
 			Start();
-			Connect(52);
-			WaitFor(() => Status.StartsWith("Connected"));
+			Connect(52, f => All(f).OfType<ComboBox>().First(c => c.Items.Contains("I2C")).SelectedItem = "I2C");
+			WaitFor(() => Status.StartsWith("Connected") && Status.Contains("I2C"));
+
+			Button ara = All(Get<MainCtrl>("mainOpCtrl")).OfType<Button>().First(b => b.Text == "ARA");
+			Assert.True(ara.Enabled);
+			ara.PerformClick();
+			WaitFor(() => All(Get<MainCtrl>("mainOpCtrl")).OfType<Label>().Any(l => l.Text == "No slave response!"));
 
 			Assert.False((bool)Call("HistoSetChannel", "NoSuchRegister", 1));
 			Assert.True((bool)Call("HistoSetChannel", "I2", 1));

@@ -345,12 +345,12 @@ namespace ALVAZA
             // Setup can only be opened while disconnected.
             this.setupToolStripMenuItem.Enabled = !enable;
 
-            // ARA settings exist only on the OBDEREN2949.
-            if (this._obderen294X.Derivate != OBDEREN2947_8_9.Derivates.OBDEREN2949)
+            // ARA settings exist only on the OBDEREN2947.
+            if (this._obderen294X.Derivate != OBDEREN2947_8_9.Derivates.OBDEREN2947)
                 return;
 
-            // ARA is available only over isoSPI.
-            bool ara = this._testbench.ComB.DeviceSerial == ComBase.SerMode.Iso;
+            // ARA is available only over I2C.
+            bool ara = this._testbench.ComB.DeviceSerial == ComBase.SerMode.I2C;
             this.mainOpCtrl.AraEnable = ara;
             if (!ara)
                 this.mainOpCtrl.AraResponse = "Ara not available in SPI mode";
