@@ -266,6 +266,16 @@ namespace ALVAZA
 			autoUpdateToolStripMenuItem.DropDown.SuspendLayout();
 			MakeAutoUpdateMenu();
 			autoUpdateToolStripMenuItem.DropDown.ResumeLayout();
+			// Mono's modal loop dismisses the open drop-down (AppClicked) on the click that closes the update time
+			// message, re-entering Closing, which shows the message again; a close raised meanwhile is refused.
+			autoUpdateToolStripMenuItem.DropDown.Closing -= autoUpdateMenuDropDowns_Closing;
+			bool inClosing = false;
+			autoUpdateToolStripMenuItem.DropDown.Closing += (s, ce) =>
+			{
+				if (inClosing) { ce.Cancel = true; return; }
+				inClosing = true;
+				try { autoUpdateMenuDropDowns_Closing(s, ce); } finally { inClosing = false; }
+			};
 			InitOperationControl();
 			alerts.DeviceAccess = _obderen294X;
 
