@@ -45,7 +45,7 @@ def parse_args(argv):
     p.add_argument('--port', required=True, help='name to link the pty slave to, e.g. /dev/ttyUSB0')
     p.add_argument('--device', default='OBDEREN2947', choices=['OBDEREN2947', 'OBDEREN2948', 'OBDEREN2949'])
     p.add_argument('--current', type=float, default=0.0, help='current through the shunt, A')
-    p.add_argument('--voltage', type=float, default=0.0, help='supply voltage, V')
+    p.add_argument('--voltage', type=float, default=0.0, help='voltage between VP and VM, V')
     p.add_argument('--board-id', default=None, help='ID string of the DC590 demo board')
     p.add_argument('--chain-length', type=int, default=0, help='cell monitors in the isoSPI chain')
     p.add_argument('--cells', type=int, default=12, help='cells per cell monitor')
