@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -51,25 +50,6 @@ namespace Tests
                 if (action()) timer.Dispose();
             };
             timer.Start();
-        }
-
-        /// <summary>Starts the board stand-in (DC590 demo board, OBDEREN2947) on port.</summary>
-        private static Process StartStandIn(string port)
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs/standin/standin.py"))) dir = dir.Parent;
-            var p = Process.Start(new ProcessStartInfo("python3",
-                Path.Combine(dir.FullName, "stubs/standin/standin.py") + " --protocol dc590 --device OBDEREN2947 --port " + port)
-            { UseShellExecute = false, RedirectStandardOutput = true });
-            Assert.StartsWith("READY", p.StandardOutput.ReadLine());
-            return p;
-        }
-
-        /// <summary>SIGTERM lets the stand-in remove its port link.</summary>
-        private static void Stop(Process p)
-        {
-            Process.Start("kill", p.Id.ToString()).WaitForExit();
-            if (!p.WaitForExit(3000)) p.Kill();
         }
 
         [Fact]
@@ -277,8 +257,8 @@ namespace Tests
         [Fact]
         public void GridShowsPublishedValuesAndWritesEdits()
         {
-            var port = "/dev/ttyUSB41";
-            var standIn = StartStandIn(port);
+            var standIn = new StandIn("dc590", 41, "--device", "OBDEREN2947");
+            var port = standIn.Port;
             var device = new OBDEREN2947_8_9();
             var com = new ComDC590();
             var tb = new Tba<OBDEREN2947_8_9, ComBase, BoardBase>(device, com, null);
@@ -314,15 +294,15 @@ namespace Tests
             {
                 form?.Dispose();
                 tb.Dispose();
-                Stop(standIn);
+                standIn.Dispose();
             }
         }
 
         [Fact]
         public void AlertsFollowRegistersAndMaskClickWritesTheChip()
         {
-            var port = "/dev/ttyUSB40";
-            var standIn = StartStandIn(port);
+            var standIn = new StandIn("dc590", 40, "--device", "OBDEREN2947");
+            var port = standIn.Port;
             var device = new OBDEREN2947_8_9();
             var com = new ComDC590();
             var tb = new Tba<OBDEREN2947_8_9, ComBase, BoardBase>(device, com, null);
@@ -357,7 +337,7 @@ namespace Tests
             {
                 form?.Dispose();
                 tb.Dispose();
-                Stop(standIn);
+                standIn.Dispose();
             }
         }
     }
