@@ -331,7 +331,7 @@ namespace ALVAZA
 			}
 			// Averages of the FIFO reads (UpdatePlotFifos)
 			for (int i = 0; i < _fifoChaStrings.Length; i++)
-				pc.SetOrAddChannel(_fifoChaStrings[i] + " average", _fifoChaStrings[i] + "Avg", i == 2 ? "V" : "I", "t");
+				pc.SetOrAddChannel(_fifoChaStrings[i] + " average", _fifoChaStrings[i] + "Avg", i < 2 ? "I" : "V", "t");
 			pc.EnableAutoRefresh = true;
 			pc.CSVExportKeyManipulation = key => key.Replace("_m", "_");
 			var atoms = channels.Select(c => c.atom).ToList();
