@@ -64,18 +64,19 @@ start_standins() { # ALVAZA arguments
 	local com device defines proto want
 	com=$(opt com "$@")
 	device=$(opt device "$@")
+	device=${device:-OBDEREN2947}
 	defines=$(opt define "$@")
 	case "${com,,}" in
 		munbinif) proto=munbinif ;;
 		munduino) proto=munduino ;;
 		*) proto=dc590 ;;
 	esac
-	want="$proto ${device:-OBDEREN2947} $([[ $proto == munduino && ",$defines," == *,FPGA,* ]] && echo fpga)"
+	want="$proto $device $([[ $proto == munduino && ",$defines," == *,FPGA,* ]] && echo fpga)"
 	[ "$want" == "$CURRENT" ] && return 0
 	stop_standins
-	start_one "$proto" "$PORT" "${device:-OBDEREN2947}" || return 1
+	start_one "$proto" "$PORT" "$device" || return 1
 	if [[ $want == *fpga ]]; then
-		start_one fpga "$FPGA_PORT" "${device:-OBDEREN2947}" || return 1
+		start_one fpga "$FPGA_PORT" "$device" || return 1
 	fi
 	CURRENT=$want
 }

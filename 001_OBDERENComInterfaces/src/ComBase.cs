@@ -37,7 +37,8 @@ namespace OBDEREN.ComInterfaces
         public bool ComErrorReporting { get; set; } = true;
         public int ConnectRetries { get; set; } = 3;
 
-        /// <summary>False: Cmd_WriteAndRead runs the transfer at once and Ret_WriteAndRead hands back its result.</summary>
+        /// <summary>Set false by interfaces without queued commands; nothing here reads it: the base's
+        /// Cmd_WriteAndRead always runs the transfer at once and Ret_WriteAndRead hands back its result.</summary>
         protected bool _hasCmdRetSupport;
 
         private QueuedBackgroundWorker _backgrWorker;

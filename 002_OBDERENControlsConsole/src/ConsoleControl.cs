@@ -13,7 +13,7 @@ namespace OBDEREN.Controls.Console
     /// </summary>
     public class ConsoleControl : UserControl
     {
-        public const int MaxTextLength = 100000;
+        private const int MaxTextLength = 100000;
 
         private readonly List<KeyValuePair<string, Color>> _pending = new List<KeyValuePair<string, Color>>();
         private bool _flushPosted;

@@ -21,7 +21,7 @@ namespace OBDEREN.Controls.AdvancedCommands
         private Form _form;
 
         /// <summary>The control that shows the commands (Tag is its window title).</summary>
-        public Control Control { get; }
+        private Control Control { get; }
 
         public Action<string> ExecCmd { get; set; }
 

@@ -6,7 +6,7 @@ namespace OBDEREN.Testbench
 {
     /// <summary>
     /// One interval of a continuous random quantity. A random list (TbBase.RandInit) over an
-    /// array of ranges draws one range after the other without repetition, and RandGetDouble
+    /// array of ranges draws one range after the other without repetition, and RandGet (so RandGetDouble)
     /// draws a value inside the range drawn, so every part of the span gets covered.
     /// </summary>
     public class ContinuousRange

@@ -163,7 +163,7 @@ namespace OBDEREN.Testbench
 
         /// <summary>
         /// Makes the random list name over the values allowed returns (values, or ContinuousRange
-        /// entries whose values RandGetDouble draws inside the range). RandGet draws the entries
+        /// entries, for which RandGet draws a value inside the range). RandGet draws the entries
         /// in random order, each once, and starts a new round when all are drawn, so a run covers
         /// every entry. rf (reset first): true starts the list afresh (new round, coverage
         /// cleared); false keeps a list of that name that exists already and its progress.

@@ -296,11 +296,11 @@ namespace ALVAZA
 			_state.Text = $"Status: {(sleep ? "sleep" : run ? "continuous" : "idle")} (0x{value:X2})";
 		}
 
-		public void UpdateStateFastControl(byte value) => Show(value, (_fastI1, FastI1Bitmask), (_fastI2, FastI2Bitmask), (_fastAux, FastAuxBitmask), (_fastCont, FastContBitmask));
+		public void UpdateStateFastControl(byte value) => ShowBits(value, (_fastI1, FastI1Bitmask), (_fastI2, FastI2Bitmask), (_fastAux, FastAuxBitmask), (_fastCont, FastContBitmask));
 
-		public void UpdateStateAdcConfig(byte value) => Show(value, (_ntc1, ADCCfgNTC1Bitmask), (_ntc2, ADCCfgNTC2Bitmask), (_p1Asv, ADCCfgP1ASVBitmask), (_p2Asv, ADCCfgP2ASVBitmask), (_ntcSlot1, ADCCfgNTCSLOT1Bitmask));
+		public void UpdateStateAdcConfig(byte value) => ShowBits(value, (_ntc1, ADCCfgNTC1Bitmask), (_ntc2, ADCCfgNTC2Bitmask), (_p1Asv, ADCCfgP1ASVBitmask), (_p2Asv, ADCCfgP2ASVBitmask), (_ntcSlot1, ADCCfgNTCSLOT1Bitmask));
 
-		private void Show(byte value, params (CheckBox box, int mask)[] bits)
+		private void ShowBits(byte value, params (CheckBox box, int mask)[] bits)
 		{
 			_updating = true;
 			foreach (var b in bits)

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Linq;
 
 namespace OBDEREN.MixedSignalDevices
 {
@@ -109,7 +108,7 @@ namespace OBDEREN.MixedSignalDevices
             }
 
             internal const double SenseLsb = 4e-6, PowerLsb = 1e-7, AuxPowerVLsb = 1e-6, VoltLsb = 200e-6, SlotTempLsb = 0.01,
-                FastLsbFactor = 4, Vref = 1.25;
+                FastLsbFactor = 4;
 
             internal static readonly AtomInfo[] Atoms =
             {

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using OBDEREN.Common.Utils;
-using OBDEREN.ComInterfaces;
-using OBDEREN.Observables.Messaging;
 
 namespace OBDEREN.MixedSignalDevices
 {

@@ -34,9 +34,8 @@ namespace OBDEREN.MixedSignalDevices
         public string ReportLSBsVariable()
         {
             if (Derivate != Derivates.OBDEREN2949) return $"LSBs variable ({Derivate}): none, every LSB is fixed." + Environment.NewLine;
-            var text = LsbTableText($"LSBs variable, Rsns = {_rsns:G6} Ohm, ADCCONF = {(Mem2949.ADCCONF)_regCache[RegAdcconf]}",
+            return LsbTableText($"LSBs variable, Rsns = {_rsns:G6} Ohm, ADCCONF = {(Mem2949.ADCCONF)_regCache[RegAdcconf]}",
                 a => a.PerOhm || _lsb[a.Addr] != a.Lsb || _atomUnit[a.Addr] != a.Unit, a => _lsb[a.Addr], a => _atomUnit[a.Addr]);
-            return text;
         }
 
         /// <summary>Byte registers with their last known value.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using OBDEREN.Common.Utils;
 using OBDEREN.ComInterfaces;
 using OBDEREN.Controls.Alerts.AlertCtrl;
 using OBDEREN.Observables.Messaging;
@@ -47,10 +48,7 @@ namespace OBDEREN.MixedSignalDevices
         /// <summary>Mask of named flags of a register's flag enum (TryParseBitMaskInfo).</summary>
         public class BitMaskInfo
         {
-            public string Register;
-            public Type Flags;
             public int Value;
-            public string[] Names;
         }
 
         /// <summary>An alert status or mask register for the Alerts view.</summary>
@@ -74,7 +72,7 @@ namespace OBDEREN.MixedSignalDevices
         public const double TimeBaseTick = 256.0;
 
         /// <summary>Seven-bit I2C address of the SMBus alert response.</summary>
-        public const byte AraAddress = 0x0C;
+        private const byte AraAddress = 0x0C;
 
         private readonly AtomInfo[] _atoms;
         private readonly RegInfo[] _regs;
@@ -241,7 +239,7 @@ namespace OBDEREN.MixedSignalDevices
                 int a = addr + done;
                 int n = Math.Min(data.Length - done, 256 - (a & 0xFF));
                 if (_maxBurst > 0) n = Math.Min(n, _maxBurst);
-                var part = data.Skip(done).Take(n).ToArray();
+                var part = data.SubArray(done, n);
                 bool ok = false;
                 for (int t = 0; t <= _retries && !ok; t++)
                     ok = _indirect ? IsoWriteRegs(a, part) : SelectPage(a >> 8) && Com.WriteBytes((byte)a, part);
@@ -435,9 +433,6 @@ namespace OBDEREN.MixedSignalDevices
 
         #region OBDEREN2949 units and shunt
 
-        /// <summary>Shunt (Ohm) the OBDEREN2949's currents, powers, charges and energies are divided by.</summary>
-        public double Rsns => _rsns;
-
         public bool SetRsnsSingleShunt(double rsns)
         {
             if (!(rsns > 0))
@@ -498,7 +493,7 @@ namespace OBDEREN.MixedSignalDevices
         /// </summary>
         public bool TryParseBitMaskInfo(string regName, string flags, out BitMaskInfo maskInfo)
         {
-            maskInfo = new BitMaskInfo { Register = regName, Names = new string[0] };
+            maskInfo = new BitMaskInfo();
             var reg = _regs.FirstOrDefault(r => string.Equals(r.Name, regName?.Trim(), StringComparison.OrdinalIgnoreCase));
             if (reg?.Flags == null)
             {
@@ -506,21 +501,18 @@ namespace OBDEREN.MixedSignalDevices
                 return false;
             }
 
-            maskInfo.Flags = reg.Flags;
             var names = (flags ?? "").Split(new[] { ',', '|', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var n in names)
             {
-                var name = Enum.GetNames(reg.Flags).FirstOrDefault(x => string.Equals(x, n, StringComparison.OrdinalIgnoreCase));
-                if (name == null)
+                if (!n.TryParseEnum(new[] { reg.Flags }, out var flag))
                 {
                     PublishMessage(MsgType.Error, "TryParseBitMaskInfo: {0} has no flag {1}", reg.Name, n);
                     return false;
                 }
 
-                maskInfo.Value |= (int)Enum.Parse(reg.Flags, name);
+                maskInfo.Value |= (int)flag;
             }
 
-            maskInfo.Names = names;
             return true;
         }
 

@@ -80,7 +80,6 @@ def ntc_resistance(temp_c, coef=BOARD_NTC):
 
 class Chip:
     def __init__(self, opts):
-        self.opts = opts
         self.device = getattr(opts, 'device', 'OBDEREN2947')
         self.is49 = self.device == 'OBDEREN2949'
         num = lambda name, default: float(getattr(opts, name, None) if getattr(opts, name, None) is not None else default)

@@ -4,8 +4,7 @@ speaking the line protocol that ComDC590 documents at its top:
   write to slave SA;  tDD.. -> raw (isoSPI) transfer;  pNNNN -> wake-up pulses;  else ERR.
 The board ID is --board-id, by default "<device>,DEMO,<number>,01,01,DC590,DC<number>A-A".
 Register transfers go to the chip; before a transfer on another bus than the last one the chip
-hears set_serial('SPI', None) or set_serial('I2C', slave). Without chip.iso_transfer the raw
-transfer answers with MISO wired back to MOSI.
+hears set_serial('SPI', None) or set_serial('I2C', slave).
 """
 import re
 
@@ -37,11 +36,10 @@ class Protocol:
         if cmd == 'i' and not data:
             return self.board_id
         if cmd == 't':
-            fn = getattr(self.chip, 'iso_transfer', None)
-            return (fn(data) if fn else data).hex().upper()
+            return self.chip.iso_transfer(data).hex().upper()
         if cmd == 'p' and len(data) == 2:
             for _ in range(data[0] << 8 | data[1]):
-                getattr(self.chip, 'wakeup', lambda: None)()
+                self.chip.wakeup()
             return 'OK'
         if cmd in ('R', 'W') and data:
             bus, data = ('I2C', data[0]), data[1:]
@@ -49,7 +47,7 @@ class Protocol:
             bus = ('SPI', None)
         else:
             return 'ERR'
-        if bus != self.bus and hasattr(self.chip, 'set_serial'):
+        if bus != self.bus:
             self.chip.set_serial(*bus)
         self.bus = bus
         if cmd in 'rR' and len(data) == 3:

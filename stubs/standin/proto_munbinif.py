@@ -14,9 +14,6 @@ length, which the next byte completes. Answers start with the command byte & 0xF
   0x90 ADCV pulse              -> 0x90                  (chip.adcv)
   0x80 fast single shot        -> 0x80 and five 16-bit values, low byte first (chip.fast_ssht)
 Any other command byte is answered with 0xF1 (CmdError | CmdArgFlagErr).
-Without the chip's optional methods the frames answer from the stored registers: the FIFO from
-the registers at addr, the fast single shot from the ten bytes at register 0, a raw transfer
-from MISO wired back to MOSI; wake-up and ADCV then change nothing.
 """
 
 BLOCK_SAMPLES = 512
@@ -27,10 +24,6 @@ class Protocol:
         self.chip = chip
         self.write = write
         self.buf = bytearray()
-
-    def call(self, name, fallback, *args):
-        fn = getattr(self.chip, name, None)
-        return fn(*args) if fn else fallback(*args)
 
     def feed(self, data):
         self.buf += data
@@ -44,10 +37,10 @@ class Protocol:
         if cmd in (0x30, 0x90, 0x80):
             del b[:1]
             if cmd == 0x30:
-                self.call('wakeup', lambda: None)
+                self.chip.wakeup()
             elif cmd == 0x90:
-                self.call('adcv', lambda: None)
-            self.write(bytes([cmd]) + (self.call('fast_ssht', lambda: self.chip.read(0, 10)) if cmd == 0x80 else b''))
+                self.chip.adcv()
+            self.write(bytes([cmd]) + (self.chip.fast_ssht() if cmd == 0x80 else b''))
             return True
         if cmd not in (0xE0, 0x00, 0x10, 0x20, 0xA0):
             del b[:1]
@@ -64,14 +57,14 @@ class Protocol:
         if cmd == 0xE0:
             self.write(bytes([cmd]) + frame[2:])
         elif cmd == 0x00:
-            self.write(bytes([cmd]) + self.call('iso_transfer', lambda f: f, frame[2:]))
+            self.write(bytes([cmd]) + self.chip.iso_transfer(frame[2:]))
         elif cmd == 0x10:
             self.chip.write(frame[2], frame[3:])
             self.write(bytes([cmd]))
         elif cmd == 0x20:
             self.write(bytes([cmd]) + self.chip.read(frame[2], n))
         else:
-            payload = self.call('read_fifo', lambda c: self.chip.read(frame[2], 2 * c), n)
+            payload = self.chip.read_fifo(n)
             payload += bytes(2 * n - len(payload))
             for i in range(0, len(payload), 2 * BLOCK_SAMPLES):
                 block = payload[i:i + 2 * BLOCK_SAMPLES]

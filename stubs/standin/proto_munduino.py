@@ -45,22 +45,16 @@ class Protocol:
         self.adc_on = False
         self.join_serial()
 
-    def call(self, name, *args):
-        fn = getattr(self.chip, name, None)
-        return fn(*args) if fn else None
-
     def join_serial(self):
         mode, addr = STRAPS[self.straps]
-        self.call('set_serial', mode, addr)
+        self.chip.set_serial(mode, addr)
 
     def join_inputs(self):
-        fn = getattr(self.chip, 'set_inputs', None)
-        if fn:
-            fn(current=self.sign * self.isrc if self.cs_ready else 0.0, voltage=self.supply['VP'])
+        self.chip.set_inputs(current=self.sign * self.isrc if self.cs_ready else 0.0, voltage=self.supply['VP'])
 
     def level(self, pin):
         drive, pullup = self.pins[pin]
-        if pin == 'GPIO' and self.vcc and hasattr(self.chip, 'gpio_level'):
+        if pin == 'GPIO' and self.vcc:
             return bool(self.chip.gpio_level(drive))
         return pullup if drive is None else drive
 
@@ -96,7 +90,7 @@ class Protocol:
     def serve(self, a):
         cmd = a[0].upper()
         if cmd == 'ID':
-            return 'MUNDUINO,' + (getattr(self.opts, 'board_id', None) or 'lab switcher board OBDEREN2947_8_9')
+            return 'MUNDUINO,' + (self.opts.board_id or 'lab switcher board OBDEREN2947_8_9')
         if cmd == 'SER':
             if a[1] == 'OFF':
                 self.ser = None
@@ -116,7 +110,7 @@ class Protocol:
             self.check_serial(slave)
             ara = self.ser == 'I2C' and slave == ARA_ADDRESS
             if ara:
-                self.call('set_serial', 'I2C', ARA_ADDRESS)
+                self.chip.set_serial('I2C', ARA_ADDRESS)
             try:
                 addr = int(a[2], 16)
                 if cmd == 'RD':
@@ -132,7 +126,7 @@ class Protocol:
                 self.chip = type(self.chip)(self.opts)
                 self.join_serial()
                 self.join_inputs()
-                self.call('gpio_level', self.pins['GPIO'][0])
+                self.chip.gpio_level(self.pins['GPIO'][0])
             self.vcc = on
             return None
         if cmd in self.supply:

@@ -4,9 +4,9 @@
 Opens a pseudo-terminal in raw mode, links its slave end to --port (a /dev/ttyUSB<n> name that
 Mono's SerialPort.GetPortNames() lists), prints "READY <port>" when it serves and hands every
 received chunk to the protocol chosen with --protocol (proto_<name>.py beside this file). The
-protocol answers from the chip (chip.py; until that exists, a plain 512-byte register store).
-The link is removed on exit and on SIGTERM. Options the chip needs beyond those below may be
-given as --name value; they reach the chip as opts.name (strings).
+protocol answers from the chip (chip.py). The link is removed on exit and on SIGTERM. Options
+the chip needs beyond those below may be given as --name value; they reach the chip as
+opts.name (strings).
 """
 import argparse
 import importlib
@@ -16,27 +16,7 @@ import signal
 import sys
 import tty
 
-
-class RegisterStore:
-    """Fallback chip: 512 bytes of registers, reads and writes auto-increment."""
-
-    def __init__(self, opts):
-        self.mem = bytearray(512)
-
-    def read(self, addr, n):
-        return bytes(self.mem[(addr + i) % len(self.mem)] for i in range(n))
-
-    def write(self, addr, data):
-        for i, b in enumerate(data):
-            self.mem[(addr + i) % len(self.mem)] = b
-
-
-try:
-    from chip import Chip
-except ModuleNotFoundError as e:
-    if e.name != 'chip':
-        raise
-    Chip = RegisterStore
+from chip import Chip
 
 
 def parse_args(argv):

@@ -48,11 +48,11 @@ namespace OBDEREN.Common.MethodParse
                 if (isCancellationPending != null && isCancellationPending()) return false;
                 try
                 {
-                    foreach (var stmt in SplitOutsideQuotes(line, ';', true))
+                    foreach (var stmt in SplitOutsideQuotes(line, ';', true).Select(s => s.Trim()))
                     {
-                        if (stmt.Trim().Length == 0) continue;
-                        var ret = Execute(stmt.Trim(), objs, out var hasValue);
-                        if (hasValue) info?.Invoke(stmt.Trim() + " = " + FormatValue(ret));
+                        if (stmt.Length == 0) continue;
+                        var ret = Execute(stmt, objs, out var hasValue);
+                        if (hasValue) info?.Invoke(stmt + " = " + FormatValue(ret));
                     }
                 }
                 catch (Exception ex)
@@ -125,13 +125,13 @@ namespace OBDEREN.Common.MethodParse
             if (prop == null) throw new MissingMemberException($"unknown property '{memName}' of '{objName}'");
             if (m.Groups["val"].Success)
             {
-                if (!prop.CanWrite || prop.GetSetMethod() == null) throw new MissingMemberException($"property '{memName}' cannot be set");
+                if (prop.GetSetMethod() == null) throw new MissingMemberException($"property '{memName}' cannot be set");
                 if (!TryConvert(m.Groups["val"].Value.Trim(), prop.PropertyType, out var v))
                     throw new FormatException($"'{m.Groups["val"].Value.Trim()}' is no {prop.PropertyType.Name}");
                 Call(container, () => { prop.SetValue(target, v, null); return null; });
                 return null;
             }
-            if (!prop.CanRead || prop.GetGetMethod() == null) throw new MissingMemberException($"property '{memName}' cannot be read");
+            if (prop.GetGetMethod() == null) throw new MissingMemberException($"property '{memName}' cannot be read");
             hasValue = true;
             return Call(container, () => prop.GetValue(target, null));
         }

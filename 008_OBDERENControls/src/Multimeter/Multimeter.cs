@@ -149,7 +149,7 @@ namespace OBDEREN.Controls.Multimeter
             UpdateDisplay();
         }
 
-        public void ResetMinMax()
+        private void ResetMinMax()
         {
             _min = _max = _val;
             UpdateDisplay();
