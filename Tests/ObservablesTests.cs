@@ -90,21 +90,22 @@ namespace Tests
         }
 
         [Fact]
-        public void RepeatingJobIsStoppedByClearQueueCancelSync()
+        public void RepeatingJobGivesWayToQueuedJobsAndStopsOnClearQueue()
         {
             var w = new QueuedBackgroundWorker();
             var runs = 0;
-            var later = false;
+            var runsAtJob = -1;
             w.EnqueueRun(() => { Interlocked.Increment(ref runs); return true; }, TimeSpan.FromMilliseconds(10));
-            w.EnqueueActionRun(() => later = true);
             w.ChangeCurrentIdleTime(0.001);
             var end = DateTime.Now.AddSeconds(5);
-            while (runs < 3 && DateTime.Now < end) Thread.Sleep(5);
-            Assert.True(w.IsBusy);
+            while (runs < 2 && DateTime.Now < end) Thread.Sleep(5);
+            w.EnqueueActionRun(() => runsAtJob = runs);
+            while ((runsAtJob < 0 || runs < runsAtJob + 2) && DateTime.Now < end) Thread.Sleep(5);
+            Assert.True(runsAtJob >= 2 && runs >= runsAtJob + 2 && w.IsBusy && w.IsRepeating);
             Assert.True(w.ClearQueueCancelSync(TimeSpan.FromSeconds(2)));
             var n = runs;
             Thread.Sleep(100);
-            Assert.True(n >= 3 && runs == n && !later && !w.IsBusy);
+            Assert.True(runs == n && !w.IsBusy && !w.IsRepeating);
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace OBDEREN.Observables.Background
         private Thread _thread;
         private volatile bool _cancel;
         private volatile bool _busy;
+        private volatile Action _repeatCycle;
         private bool _disposed;
         private double _currentIdleTime;
 
@@ -45,6 +46,9 @@ namespace OBDEREN.Observables.Background
         {
             get { lock (_lock) return _busy || _queue.Count > 0; }
         }
+
+        /// <summary>True while a repeating job (EnqueueRun with idle time) runs or waits in the queue.</summary>
+        public bool IsRepeating => _repeatCycle != null;
 
         public bool WaitingForUserInput { get; private set; }
 
@@ -78,20 +82,43 @@ namespace OBDEREN.Observables.Background
 
         public void EnqueueRun(Func<bool> func) => Enqueue(() => func());
 
-        /// <summary>Runs func again and again, idle seconds apart, until cancelled.</summary>
+        /// <summary>
+        /// Runs func again and again, idle seconds apart, until cancelled. The job queues itself
+        /// again after each cycle and gives way during its idle time, so jobs queued meanwhile run
+        /// between two cycles.
+        /// </summary>
         public void EnqueueRun(Func<bool> func, TimeSpan idleTime)
         {
-            Enqueue(() =>
+            Volatile.Write(ref _currentIdleTime, idleTime.TotalSeconds);
+            var last = DateTime.MinValue;
+            Action cycle = null;
+            cycle = () =>
             {
-                Volatile.Write(ref _currentIdleTime, idleTime.TotalSeconds);
-                while (!_cancel)
+                while (!_cancel && (DateTime.Now - last).TotalSeconds < Volatile.Read(ref _currentIdleTime))
                 {
-                    var start = DateTime.Now;
-                    func();
-                    while (!_cancel && (DateTime.Now - start).TotalSeconds < Volatile.Read(ref _currentIdleTime))
-                        Thread.Sleep(5);
+                    lock (_lock)
+                        if (!_cancel && _queue.Count > 0)
+                        {
+                            _queue.Enqueue(cycle);
+                            return;
+                        }
+                    Thread.Sleep(5);
                 }
-            });
+
+                if (!_cancel)
+                {
+                    last = DateTime.Now;
+                    func();
+                }
+
+                lock (_lock)
+                {
+                    if (!_cancel && !_disposed) _queue.Enqueue(cycle);
+                    else if (_repeatCycle == cycle) _repeatCycle = null;
+                }
+            };
+            _repeatCycle = cycle;
+            Enqueue(cycle);
         }
 
         /// <summary>Changes the idle time of the repeating job.</summary>
@@ -123,14 +150,19 @@ namespace OBDEREN.Observables.Background
         /// <summary>Stops the current job.</summary>
         public void CancelAsync()
         {
-            if (_busy) _cancel = true;
+            lock (_lock)
+                if (_busy) _cancel = true;
         }
 
         /// <summary>Drops the queue and stops the current job.</summary>
         public void ClearQueueCancelAsync()
         {
-            lock (_lock) _queue.Clear();
-            CancelAsync();
+            lock (_lock)
+            {
+                _queue.Clear();
+                _repeatCycle = null;
+                CancelAsync();
+            }
         }
 
         /// <summary>Drops the queue, stops the current job and waits up to timeout for it to end.</summary>

@@ -308,8 +308,16 @@ namespace ALVAZA
 			_updating = false;
 		}
 
+		private (byte, byte, bool)? _shownTbc;
+
+		/// <summary>
+		/// Shows the device's clock settings, only when its registers changed since last shown, so
+		/// a typed clock and its Calc result stay until Set TBC.
+		/// </summary>
 		public void UpdateTbc(byte pre, byte div, double externalClock, bool internalClock)
 		{
+			if (_shownTbc == (pre, div, internalClock)) return;
+			_shownTbc = (pre, div, internalClock);
 			_pre.Value = pre;
 			_div.Value = div;
 			_clock.Text = externalClock.ToString(CultureInfo.InvariantCulture);

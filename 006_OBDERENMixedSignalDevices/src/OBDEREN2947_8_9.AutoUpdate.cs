@@ -73,13 +73,10 @@ namespace OBDEREN.MixedSignalDevices
         public int FifoReadsPerSlowChannel { get; set; } = 1;
 
         /// <summary>
-        /// One auto update: runs the operations asked for meanwhile, then reads and publishes the
-        /// enabled groups. The worker repeats it.
+        /// One auto update: reads and publishes the enabled groups. The worker repeats it.
         /// </summary>
         public bool AutoUpdate()
         {
-            _autoUpdateLoop = true;
-            RunPending();
             AutoUpdateGroups[] groups;
             lock (_autoUpdateEnabled) groups = _autoUpdateEnabled.ToArray();
             bool is49 = Derivate == Derivates.OBDEREN2949;

@@ -520,47 +520,16 @@ namespace OBDEREN.MixedSignalDevices
 
         #region queued operations
 
-        private readonly Queue<Action> _pending = new Queue<Action>();
-        private volatile bool _autoUpdateLoop;
-
         /// <summary>Called when a write asks for sleep while auto update polls (polling would wake the chip).</summary>
         public Action AutoUpdateSuspendedAction { private get; set; }
 
-        /// <summary>
-        /// Queues op on the worker. While the auto update loop holds the worker, the loop runs
-        /// op at its next cycle instead.
-        /// </summary>
-        private void Enqueue(Action op)
-        {
-            lock (_pending) _pending.Enqueue(op);
-            BackgrWorker.EnqueueActionRun(() =>
-            {
-                _autoUpdateLoop = false;
-                RunPending();
-            });
-        }
-
-        private void RunPending()
-        {
-            while (true)
-            {
-                Action op;
-                lock (_pending)
-                {
-                    if (_pending.Count == 0) return;
-                    op = _pending.Dequeue();
-                }
-
-                op();
-            }
-        }
-
-        private bool AutoUpdateRunning => _autoUpdateLoop && BackgrWorker.IsBusy;
+        /// <summary>Queues op on the worker; while auto update polls, it runs between two cycles.</summary>
+        private void Enqueue(Action op) => BackgrWorker.EnqueueActionRun(op);
 
         /// <summary>Queued write of one byte at addr (page 1 for addr &gt; 255); publishes what the chip then holds.</summary>
         public void AsyncWriteReg(int addr, byte value)
         {
-            if (addr == RegStatus && (value & (int)Mem2949.Commands.SLEEP) != 0 && AutoUpdateRunning)
+            if (addr == RegStatus && (value & (int)Mem2949.Commands.SLEEP) != 0 && BackgrWorker.IsRepeating)
                 AutoUpdateSuspendedAction?.Invoke();
             Enqueue(() => WriteRegAt(addr, value));
         }
