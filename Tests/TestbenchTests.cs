@@ -87,30 +87,30 @@ namespace Tests
         }
 
         [Fact]
-        public void InitDefault_WithFpgaDefine_LoadsTheRom()
+        public void InitDefault_WithFpgaDefine_FindsTheFpgaAndLoadsTheShippedRom()
         {
-            var hex = Path.GetTempFileName();
-            File.WriteAllText(hex, ":04000000AABBCCDDEE\n:00000001FF\n");
+            var broken = Path.GetTempFileName();
+            File.WriteAllText(broken, ":04000000AABBCCDD00\n");
             try
             {
-                using (var si = new StandIn("munduino", 32))
-                using (var fpga = new StandIn("fpga", 33))
+                using (new StandIn("fpga", 33))
+                using (var si = new StandIn("munduino", 32))     // started last, so GetPortNames lists it first here
                 using (var tb = LabBench(SerMode.SPI))
                 {
                     tb.AddDefine("FPGA");
                     Assert.True(tb.Connect(si.Port));
-                    Assert.False(tb.InitDefault());       // no FPGA port set: fails and cleans up
-                    Assert.False(tb.Com.IsConnected);
-
-                    tb.Board.FPGAPort = fpga.Port;
-                    tb.Board.FPGARomFile = hex;
-                    Assert.True(tb.Connect(si.Port));
-                    Assert.True(tb.InitDefault());
+                    Assert.True(tb.InitDefault());          // searches the ports, passing over the lab board's
                     Assert.True(tb.Board.FPGALoaded);
+                    Assert.NotNull(tb.Com.ReadBytes((byte)Regs.GPIOSTATCL, 1));   // the lab board still answers
+
+                    tb.Board.FPGARomFile = broken;          // a failed load is not taken as loaded
+                    tb.Board.FPGAForceReload = true;
+                    Assert.ThrowsAny<Exception>(() => tb.Board.FPGALoadRomFromFile());
+                    Assert.False(tb.Board.FPGALoaded);
                     Assert.True(tb.CleanUp());
                 }
             }
-            finally { File.Delete(hex); }
+            finally { File.Delete(broken); }
         }
 
         [Fact]

@@ -168,8 +168,8 @@ namespace OBDEREN.MixedSignalBoards
         /// <summary>Serial port of the FPGA (board setting).</summary>
         public string FPGAPort { get; set; }
 
-        /// <summary>Intel HEX file loaded into the FPGA's ROM (board setting).</summary>
-        public string FPGARomFile { get; set; }
+        /// <summary>Intel HEX file loaded into the FPGA's ROM (board setting); the image shipped beside the program by default.</summary>
+        public string FPGARomFile { get; set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OBDEREN2947_8_9_FPGA.hex");
 
         /// <summary>ROM size in bytes; records beyond it are skipped (board setting).</summary>
         public int FPGAMemSize { get; set; } = 0x10000;
@@ -210,6 +210,7 @@ namespace OBDEREN.MixedSignalBoards
                 PublishMessage(MsgType.Error, "FPGALoadRomFromFile: ROM file '{0}' not found", FPGARomFile);
                 return false;
             }
+            FPGALoaded = false;
             FPGALoaded = _fpga.LoadRomFromFile(FPGARomFile, FPGAMemSize);
             return FPGALoaded;
         }
