@@ -179,6 +179,15 @@ namespace Tests
                 Assert.True(tb.TestGPIOTransitions("", true));
                 Assert.Equal(128, ((System.Collections.ICollection)tb.GetVar("GPIOTransitions")).Count);
                 Assert.StartsWith("GPIOTransitions: 128 entries", tb.ReportList("GPIOTransitions"));
+
+                // with flags, every tested configuration holds one of their bits (NONE not, as inclZero is false)
+                tb.TestGPIOTransitions("GPO,GPIEN", false);
+                var tested = ((System.Collections.IEnumerable)tb.GetVar("GPIOTransitions")).Cast<object>()
+                    .Select(t => Convert.ToByte(t.GetType().GetProperty("To").GetValue(t))).ToList();
+                Assert.NotEmpty(tested);
+                const byte flags = (byte)(GPIOSTATCL.GPO | GPIOSTATCL.GPIEN);
+                Assert.All(tested, c => Assert.NotEqual(0, c & flags));
+                Assert.Contains(tested, c => (c & ~flags) != 0);   // together with other bits too
             }
         }
 

@@ -504,8 +504,6 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
 
                 if (skip && zeroCase) skip = !inclZero;
 
-                skip = !tstFlags.HasFlag(cfg);
-
                 if (flagsPassed && skip) // this case should not be tested when flag parameter is set
                 {
                     skipped++;
