@@ -255,89 +255,71 @@ namespace Tests
         }
 
         [Fact]
-        public void GridShowsPublishedValuesAndWritesEdits()
+        public void GridShowsPublishedValuesAndWritesEdits() => OnDemoBoardForm(41, (device, form) =>
         {
-            var standIn = new StandIn("dc590", 41, "--device", "OBDEREN2947");
-            var port = standIn.Port;
-            var device = new OBDEREN2947_8_9();
-            var com = new ComDC590();
-            var tb = new Tba<OBDEREN2947_8_9, ComBase, BoardBase>(device, com, null);
-            Form form = null;
-            try
+            var grid = (DataGridView)new GridCtrl(device, device).MakeGrid(out var updateCell);
+            form.Controls.Add(grid);
+            form.Show();
+            var ctx = SynchronizationContext.Current;
+            using (MessagePublisher.AllObservable
+                       .Where(o => o.NameType == device.tRegDevice || o.NameType == device.tAtomValues)
+                       .ObserveOn(ctx).Subscribe(o => updateCell((int)o.OName, o.OVal)))
             {
-                form = new Form();
-                Assert.True(com.Open(port));
-                var grid = (DataGridView)new GridCtrl(device, device).MakeGrid(out var updateCell);
-                form.Controls.Add(grid);
-                form.Show();
-                var ctx = SynchronizationContext.Current;
-                using (MessagePublisher.AllObservable
-                           .Where(o => o.NameType == device.tRegDevice || o.NameType == device.tAtomValues)
-                           .ObserveOn(ctx).Subscribe(o => updateCell((int)o.OName, o.OVal)))
-                {
-                    DataGridViewRow Row(string name) => grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == name);
-                    MessagePublisher.Publish(new ObsVal<OBDEREN2947_8_9.Mem2947.Regs, byte>(device, OBDEREN2947_8_9.Mem2947.Regs.MASK1, 0x2A));
-                    MessagePublisher.Publish(new ObsVal<OBDEREN2947_8_9.Mem2947.AtomValues, double>(device, OBDEREN2947_8_9.Mem2947.AtomValues.CURRENT1, 0.125));
-                    WaitFor(() => Row("CURRENT1").Cells[3].Value as string == "0.125");
-                    Assert.Equal(new object[] { "0x0E8", "MASK1", "0x2A", "42", "" }, Row("MASK1").Cells.Cast<DataGridViewCell>().Select(c => c.Value));
-                    Assert.Equal(new object[] { "0x090", "CURRENT1", "", "0.125", "A" }, Row("CURRENT1").Cells.Cast<DataGridViewCell>().Select(c => c.Value));
+                DataGridViewRow Row(string name) => grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == name);
+                MessagePublisher.Publish(new ObsVal<OBDEREN2947_8_9.Mem2947.Regs, byte>(device, OBDEREN2947_8_9.Mem2947.Regs.MASK1, 0x2A));
+                MessagePublisher.Publish(new ObsVal<OBDEREN2947_8_9.Mem2947.AtomValues, double>(device, OBDEREN2947_8_9.Mem2947.AtomValues.CURRENT1, 0.125));
+                WaitFor(() => Row("CURRENT1").Cells[3].Value as string == "0.125");
+                Assert.Equal(new object[] { "0x0E8", "MASK1", "0x2A", "42", "" }, Row("MASK1").Cells.Cast<DataGridViewCell>().Select(c => c.Value));
+                Assert.Equal(new object[] { "0x090", "CURRENT1", "", "0.125", "A" }, Row("CURRENT1").Cells.Cast<DataGridViewCell>().Select(c => c.Value));
 
-                    // edits go to the chip: a register byte, an atom as physical value (read back
-                    // in steps of its LSB, 1 mA)
-                    Row("MASK2").Cells[3].Value = "0x15";
-                    Row("I1Ths").Cells[3].Value = "0.2504";
-                    WaitFor(() => Row("I1Ths").Cells[3].Value as string == "0.25" && Row("MASK2").Cells[2].Value as string == "0x15");
-                    Assert.Equal(0x15, device.GetDictReg((byte)OBDEREN2947_8_9.Mem2947.Regs.MASK2));
-                }
+                // edits go to the chip: a register byte, an atom as physical value (read back
+                // in steps of its LSB, 1 mA)
+                Row("MASK2").Cells[3].Value = "0x15";
+                Row("I1Ths").Cells[3].Value = "0.2504";
+                WaitFor(() => Row("I1Ths").Cells[3].Value as string == "0.25" && Row("MASK2").Cells[2].Value as string == "0x15");
+                Assert.Equal(0x15, device.GetDictReg((byte)OBDEREN2947_8_9.Mem2947.Regs.MASK2));
             }
-            finally
-            {
-                form?.Dispose();
-                tb.Dispose();
-                standIn.Dispose();
-            }
-        }
+        });
 
         [Fact]
-        public void AlertsFollowRegistersAndMaskClickWritesTheChip()
+        public void AlertsFollowRegistersAndMaskClickWritesTheChip() => OnDemoBoardForm(40, (device, form) =>
         {
-            var standIn = new StandIn("dc590", 40, "--device", "OBDEREN2947");
-            var port = standIn.Port;
-            var device = new OBDEREN2947_8_9();
-            var com = new ComDC590();
-            var tb = new Tba<OBDEREN2947_8_9, ComBase, BoardBase>(device, com, null);
-            Form form = null;
-            try
-            {
-                form = new Form();
-                Assert.True(com.Open(port));
-                var alerts = new Alerts { MaximumRows = 10, AlertAsCheckBox = false };
-                form.Controls.Add(alerts);
-                form.Show();
-                alerts.DeviceAccess = device;
-                var grids = alerts.Controls[0].Controls.Cast<DataGridView>().ToList();
-                // 3 status registers of 8, 8 and 6 bits in columns of at most 10 rows
-                Assert.Equal(new[] { 10, 10, 2 }, grids.Select(g => g.Rows.Count));
-                DataGridViewRow Row(string bit) => grids.SelectMany(g => g.Rows.Cast<DataGridViewRow>()).Single(r => (string)r.Cells[1].Value == bit);
+            var alerts = new Alerts { MaximumRows = 10, AlertAsCheckBox = false };
+            form.Controls.Add(alerts);
+            form.Show();
+            alerts.DeviceAccess = device;
+            var grids = alerts.Controls[0].Controls.Cast<DataGridView>().ToList();
+            // 3 status registers of 8, 8 and 6 bits in columns of at most 10 rows
+            Assert.Equal(new[] { 10, 10, 2 }, grids.Select(g => g.Rows.Count));
+            DataGridViewRow Row(string bit) => grids.SelectMany(g => g.Rows.Cast<DataGridViewRow>()).Single(r => (string)r.Cells[1].Value == bit);
 
-                MessagePublisher.Publish(new ObsVal<OBDEREN2947_8_9.Mem2947.Regs, byte>(device, OBDEREN2947_8_9.Mem2947.Regs.ALERT1, 0x11));
-                WaitFor(() => (string)Row("PH").Cells[2].Value == "1");
-                Assert.Equal("1", Row("I1H").Cells[2].Value);
-                Assert.Equal("0", Row("I1L").Cells[2].Value);
+            MessagePublisher.Publish(new ObsVal<OBDEREN2947_8_9.Mem2947.Regs, byte>(device, OBDEREN2947_8_9.Mem2947.Regs.ALERT1, 0x11));
+            WaitFor(() => (string)Row("PH").Cells[2].Value == "1");
+            Assert.Equal("1", Row("I1H").Cells[2].Value);
+            Assert.Equal("0", Row("I1L").Cells[2].Value);
 
-                // clicking VH's mask cell writes MASK1 = 0x40; the device publishes what the chip holds
-                var vh = Row("VH");
-                typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(vh.DataGridView, new object[] { new DataGridViewCellEventArgs(3, vh.Index) });
-                WaitFor(() => Equals(vh.Cells[3].Value, true));
-                Assert.Equal(0x40, device.GetDictReg((byte)OBDEREN2947_8_9.Mem2947.Regs.MASK1));
-                Assert.Equal(false, Row("VL").Cells[3].Value);
-            }
-            finally
+            // clicking VH's mask cell writes MASK1 = 0x40; the device publishes what the chip holds
+            var vh = Row("VH");
+            typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(vh.DataGridView, new object[] { new DataGridViewCellEventArgs(3, vh.Index) });
+            WaitFor(() => Equals(vh.Cells[3].Value, true));
+            Assert.Equal(0x40, device.GetDictReg((byte)OBDEREN2947_8_9.Mem2947.Regs.MASK1));
+            Assert.Equal(false, Row("VL").Cells[3].Value);
+        });
+
+        /// <summary>Runs test with an OBDEREN2947 connected over the demo board stand-in and a form for the control.</summary>
+        private static void OnDemoBoardForm(int tty, Action<OBDEREN2947_8_9, Form> test)
+        {
+            using (var standIn = new StandIn("dc590", tty, "--device", "OBDEREN2947"))
             {
-                form?.Dispose();
-                tb.Dispose();
-                standIn.Dispose();
+                var device = new OBDEREN2947_8_9();
+                var com = new ComDC590();
+                using (new Tba<OBDEREN2947_8_9, ComBase, BoardBase>(device, com, null))
+                using (var form = new Form())
+                {
+                    Assert.True(com.Open(standIn.Port));
+                    test(device, form);
+                }
             }
         }
     }

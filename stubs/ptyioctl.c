@@ -48,10 +48,7 @@ static int hold(int fd)
 		return fd;
 	for (i = 0; i < MAX_FD; i++)
 		if (i != fd && held[i] == st.st_rdev) {
-			static int (*real_close)(int);
-			if (!real_close)
-				real_close = (int (*)(int))dlsym(RTLD_NEXT, "close");
-			real_close(fd);
+			close(fd);
 			errno = EBUSY;
 			return -1;
 		}
