@@ -56,6 +56,32 @@ namespace Tests
             }
         }
 
+        /// <summary>Hands the answers on in pieces of at most two bytes, or fails every read while FailReads.</summary>
+        private class PiecewiseFpga : ComFPGAVCP
+        {
+            public bool FailReads;
+            public override int Read(byte[] buffer, int offset, int count) =>
+                FailReads ? int.MinValue : base.Read(buffer, offset, Math.Min(count, 2));
+        }
+
+        [Fact]
+        public void FpgaVcp_JoinsAnswersReadInPiecesAndWritesNothingAfterAFailedRead()
+        {
+            using (var standIn = new StandIn("fpga", 17))
+            using (var com = new PiecewiseFpga())
+            {
+                Assert.True(com.Open(standIn.Port));
+                Assert.True(com.WriteWord(0x0012, 0x1234));
+                Assert.Equal(0x1234, com.ReadWord(0x0012));
+
+                com.FailReads = true;
+                Assert.False(com.SetClrBit(0x0012, 0x8000, true));
+                com.FailReads = false;
+                com.DiscardInBuffer();
+                Assert.Equal(0x1234, com.ReadWord(0x0012));
+            }
+        }
+
         private static string HexRecord(int addr, int type, params byte[] data)
         {
             var bytes = new[] { (byte)data.Length, (byte)(addr >> 8), (byte)addr, (byte)type }.Concat(data).ToList();
@@ -111,6 +137,25 @@ namespace Tests
                 AssertRoundTrip(com, Thresholds, 10, 11, 12);
                 Assert.True(com.WakeUp());
                 AssertRoundTrip(com, Mask1, 13, 14, 15);
+            }
+        }
+
+        [Fact]
+        public void MunBinIF_ReportsAnAnswerThatNeverComes()
+        {
+            // The FPGA stand-in drops the MunBinIF frames, so every read times out.
+            using (var standIn = new StandIn("fpga", 18))
+            using (var com = new ComMunduinoBinIF())
+            {
+                var port = new SerialPort(standIn.Port) { ReadTimeout = 100 };
+                port.Open();
+                com.Open(port);
+                Assert.Null(com.ReadFastSSHT());
+                Assert.Empty(com.ReadBytes(Mask1, 2));
+                // the fifth com error reaches the limit inside the read
+                com.MaxComErrors = 4;
+                Assert.Null(com.ReadBytes(Mask1, 2));
+                Assert.False(com.IsOpen);
             }
         }
 

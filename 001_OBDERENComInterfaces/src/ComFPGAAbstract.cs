@@ -344,11 +344,9 @@ namespace OBDEREN.ComInterfaces {
                     return new byte[] { };
                 }
                 do { // read response header + 2 bytes data
-                    // Read returns the count of the current call, not a running total, so on a
-                    // partial read the next call's offset and total are wrong; this loop normally
-                    // completes in a single call because PollBytesToRead has already buffered all
-                    // 6 bytes.
-                    answBytesRead = Read(answer, answBytesRead, answer.Length - answBytesRead);
+                    // Read returns the count of the current call, so the counts are summed; a
+                    // failed call (int.MinValue) leaves the sum negative.
+                    answBytesRead += Read(answer, answBytesRead, answer.Length - answBytesRead);
                     if (answBytesRead < 0) {
                         return new byte[] { };
                     }
@@ -397,10 +395,10 @@ namespace OBDEREN.ComInterfaces {
         public int ReadWord(int addr16) {
             byte[] ret = ReadBytes(addr16, 2);
             // Assumes little-endian order; with BigEndian set, the two bytes of the value come out
-            // swapped. A failed read returns 0, which cannot be told apart from a real zero.
+            // swapped. A failed read returns -1, which no 16-bit word can be.
             if (ret.Length == 2) return ret[0] | (ret[1] << 8);
             PublishMessage(MsgType.Error, "ReadBytes: couldn't read 16-bit word at 0x" + addr16.ToString("X"));
-            return 0;
+            return -1;
         }
 
         public override bool WriteBytes(byte addr, byte[] data) {
@@ -453,7 +451,7 @@ namespace OBDEREN.ComInterfaces {
                     if (answBytesRead < 0) {
                         return false;
                     }
-                    answBytesRead = Read(answer, answBytesRead, answer.Length - answBytesRead);
+                    answBytesRead += Read(answer, answBytesRead, answer.Length - answBytesRead);
                 }
                 bool echoOk = true;
                 if (Verbose) PublishMessage(MsgType.Debug, $"WriteBytes: echo:0x{answer.ByteArrayToHex()} (ACK:{(char)answer[answer.Length - 1]})");
@@ -487,9 +485,9 @@ namespace OBDEREN.ComInterfaces {
         /// e.g. SetClrBit(0xffff,(int)Reg0.BKRSTN_BP,false) to clear BKRSTN_BP bit
         /// </summary>
         public bool SetClrBit(int addr16, int mask, bool set) {
-            // Read-modify-write: when the read fails, 0 is used as the old value, so a failed read
-            // clears every other bit in the word.
+            // Read-modify-write: when the read fails nothing is written.
             int val = ReadWord(addr16);
+            if (val < 0) return false;
             if (set) val |= mask;
             else val &= ~mask;
             if (WriteWord(addr16, val)) return true;
@@ -513,7 +511,7 @@ namespace OBDEREN.ComInterfaces {
             // Clears BKRSTN_BP, holds it low for 100 ms and then sets it again; the 500 ms pause
             // afterwards gives the device time to come out of reset before the next access.
             int reg = ReadWord(AddressPointerMax) & ~(int)Reg0.BKRSTN_BP;
-            if (WriteWord(AddressPointerMax, reg)) {
+            if (reg >= 0 && WriteWord(AddressPointerMax, reg)) {
                 Thread.Sleep(100);
                 if (WriteWord(AddressPointerMax, reg | (int)Reg0.BKRSTN_BP)) {
                     PublishMessage(MsgType.Verbose, "DebugReset successful!");

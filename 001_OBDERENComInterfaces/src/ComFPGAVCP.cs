@@ -238,9 +238,9 @@ namespace OBDEREN.ComInterfaces {
             bool ret = true;
             // Keeps only the most recent MaxComErrors + 1 timestamps; the limit is exceeded when
             // that many errors fall within MaxComErrorsTimeSpan seconds. Example: MaxComErrors 3,
-            // five stamps gives r = 2, compares stamp 4 with stamp 2, then removes the two oldest.
-            int r = _errorTimeStamps.Count - MaxComErrors;
-            if (r > 0) {
+            // five stamps gives r = 1, compares stamp 4 with stamp 1, then removes the oldest.
+            int r = _errorTimeStamps.Count - MaxComErrors - 1;
+            if (r >= 0) {
                 ret = (_errorTimeStamps[_errorTimeStamps.Count - 1] - _errorTimeStamps[r]).TotalSeconds > MaxComErrorsTimeSpan;
                 _errorTimeStamps.RemoveRange(0, r);
             }
@@ -248,8 +248,8 @@ namespace OBDEREN.ComInterfaces {
                 PublishMessage(MsgType.Error, "Com error limit reached! No more reports until com port is closed.{0}", closePortOnError ? " Com port will be closed now!" : "");
                 if (closePortOnError) Close();
             }
-            // The latch follows the last result, so the limit message is published once per burst
-            // and again only after the rate has dropped.
+            // The latch follows the last result, so the limit message is published once; the kept
+            // error times go on blocking until the port is reopened.
             checkComErrorLatch = ret;
             return ret;
         }

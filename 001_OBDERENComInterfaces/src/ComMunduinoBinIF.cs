@@ -156,9 +156,9 @@ namespace OBDEREN.ComInterfaces
             // reached.
             var buf = ReadBlocking(length);
 
-            if(buf.Length != length)
+            if(buf?.Length != length)
             {
-                PublishMessage(MsgType.Error, "ReadBytes: got only {0} bytes", buf.Length);
+                PublishMessage(MsgType.Error, "ReadBytes: got only {0} bytes", buf?.Length ?? 0);
             }
 
             return buf;
@@ -198,16 +198,15 @@ namespace OBDEREN.ComInterfaces
                 nBlocks = (ushort)((nBlocks << 8) | (ushort)ReadByte());
 
                 // Each sample takes two bytes, so nBlocks samples means nBlocks*2 bytes.
-                var buf = ReadBlocking(nBlocks*2);
+                var buf = ReadBlocking(nBlocks*2) ?? new byte[0];
 
                 var lsb = buf.Where((element, i) => i%2 == 0);
                 var msb = buf.Where((element, i) => i%2 != 0);
                 // Even positions hold the low byte and odd positions the high byte; bytes
-                // 0x34,0x12 give sample 0x1234. An odd trailing byte is dropped by Zip.
-                var msblsb = msb.Zip(lsb, (byte msbByte, byte lsbByte) => (short)(lsbByte | (msbByte << 8))).ToArray();
+                // 0x34,0x12 give sample 0x1234. An odd trailing byte is dropped by Zip. Samples
+                // beyond the requested length are dropped, so such a block counts as short.
+                var msblsb = msb.Zip(lsb, (byte msbByte, byte lsbByte) => (short)(lsbByte | (msbByte << 8))).Take(length - cnt).ToArray();
 
-                // If a block reports more samples than remain, CopyTo throws because res holds
-                // only length samples.
                 msblsb.CopyTo(res, cnt);
 
                 bool nok = false;
@@ -281,7 +280,12 @@ namespace OBDEREN.ComInterfaces
             // The board returns five 16-bit values, each low byte first.
             var buf = ReadBlocking(2 * 5);
 
-            // A short read from ReadBlocking makes these index accesses throw.
+            if (buf?.Length != 2 * 5)
+            {
+                PublishMessage(MsgType.Error, "ReadFastSSHT: got only {0} bytes", buf?.Length ?? 0);
+                return null;
+            }
+
             return new short[]
             {
                 (short)(buf[0] | (buf[1] << 8)),
@@ -374,7 +378,9 @@ namespace OBDEREN.ComInterfaces
             if (data.Length > MunBinIf2949BufferSize)
             {
                 PublishMessage(MsgType.Error, "Echo: Length ({0}) can not be > {1}", data.Length, MunBinIf2949BufferSize);
-                return null;
+                // Queued as failed, so that the matching Ret_WriteAndRead has its entry.
+                _cmdQueue.Enqueue(_lastEnqueued = new CmdRetReadWrite {Command = Command.CmdRawReadWrite, Payload = data, Length = data.Length, CmdOk = false});
+                return _lastEnqueued;
             }
 
             // The request is queued before sending so Ret_WriteAndRead can pair the next reply
@@ -410,6 +416,7 @@ namespace OBDEREN.ComInterfaces
             if (!cret.CmdOk)
             {
                 PublishMessage(MsgType.Error, "Ret_WriteAndRead: prev. write command failed!");
+                return null;
             }
 
             var buf       = cret.Payload;

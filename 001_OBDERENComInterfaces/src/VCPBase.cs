@@ -322,15 +322,15 @@ namespace OBDEREN.ComInterfaces
             bool ret = true;
             // Only the last MaxComErrors+1 error times are kept. Communication stays allowed
             // unless those errors happened within MaxComErrorsTimeSpan seconds of each other.
-            var nTooMuch = _errorTimeStamps.Count - MaxComErrors;
-            if (nTooMuch > 0)
+            var nTooMuch = _errorTimeStamps.Count - MaxComErrors - 1;
+            if (nTooMuch >= 0)
             {
                 ret = (_errorTimeStamps[_errorTimeStamps.Count - 1] - _errorTimeStamps[nTooMuch]).TotalSeconds > MaxComErrorsTimeSpan;
                 _errorTimeStamps.RemoveRange(0, nTooMuch);
             }
 
-            // The latch makes the limit message appear once; it is re-armed when errors thin out
-            // again or the port is reopened.
+            // The latch makes the limit message appear once; the kept error times go on blocking
+            // until the port is reopened.
             if (!ret && checkComErrorLatch)
             {
                 PublishMessage(MsgType.Error, "Com error limit reached! No more reports until com port is closed.{0}", closePortOnError?" Com port will be closed now!":"");
@@ -457,9 +457,19 @@ namespace OBDEREN.ComInterfaces
 
             while (true)
             {
-                // SerialPort.Read throws on timeout after ReadTimeout with nothing received; that
-                // exception is not caught here.
-                cnt += SerPort.Read(buf, cnt, length - cnt);
+                // SerialPort.Read throws on timeout after ReadTimeout with nothing received: that
+                // counts as a com error and gives up with what has arrived.
+                try
+                {
+                    cnt += SerPort.Read(buf, cnt, length - cnt);
+                }
+                catch (Exception e)
+                {
+                    _errorTimeStamps.Add(DateTime.Now);
+                    if (ComErrorReporting) PublishMessage(MsgType.Error, "Com ReadBlocking failed:" + e.Message);
+                    done = false;
+                    break;
+                }
                 done = cnt == length;
 
                 if (done)
