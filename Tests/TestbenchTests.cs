@@ -179,6 +179,8 @@ namespace Tests
                 Assert.True(tb.TestGPIOTransitions("", true));
                 Assert.Equal(128, ((System.Collections.ICollection)tb.GetVar("GPIOTransitions")).Count);
                 Assert.StartsWith("GPIOTransitions: 128 entries", tb.ReportList("GPIOTransitions"));
+                // the drawn state's bits are the configuration's flags, bit 0 first
+                Assert.Equal(GPIOSTATCL.GPIMON | GPIOSTATCL.FANRB, tb.GetNextGPIOCfg(new Dictionary<int, List<int>> { [0] = new List<int> { 0x21 } }, 0));
 
                 // with flags, every tested configuration holds one of their bits (NONE not, as inclZero is false)
                 tb.TestGPIOTransitions("GPO,GPIEN", false);

@@ -606,6 +606,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
 
             foreach (var v in gpioStateValues)
             {
+                if (v == GPIOSTATCL.NONE) continue; // the zero member holds no bit
                 if ((cfg & bit) == bit) mask |= v;
                 bit = bit << 1;
             }
