@@ -195,6 +195,14 @@ namespace Tests
 			ctrl.Disconnect();
 			WaitFor(() => Status == "not connected" && !Get<Control>("alerts").Enabled);
 			Assert.False(Get<bool>("_autoUpdateRunning"));
+
+			// the menu built once more holds each group once, and a click on Enable still toggles it
+			Call("MakeAutoUpdateMenu");
+			Assert.Equal(Get<OBDEREN2947_8_9>("_obderen294X").AutoUpdateGroupsEnum.Count(), Get<Dictionary<ToolStripMenuItem, OBDEREN2947_8_9.AutoUpdateGroups>>("_toolStripAutoUpdateDict").Count);
+			var enable = Get<ToolStripMenuItem>("enableToolStripMenuItem");
+			bool wasEnabled = enable.Checked;
+			enable.PerformClick();
+			Assert.NotEqual(wasEnabled, enable.Checked);
 		}
 
 		[Fact] // 2

@@ -184,16 +184,21 @@ namespace ALVAZA
 
 		private void MakeAutoUpdateMenu()
 		{
-			// The designer-made items are copied only on the first call, so later calls don't
-			// capture generated items.
+			// The designer-made items are copied and the menu's handlers attached only on the first
+			// call, so later calls neither capture generated items nor attach the handlers again.
 			if (_defaultAutoUpdateMenuItems == null)
 			{
 				int i = autoUpdateToolStripMenuItem.DropDownItems.Count;
 				_defaultAutoUpdateMenuItems = new ToolStripItem[i];
 				autoUpdateToolStripMenuItem.DropDownItems.CopyTo(_defaultAutoUpdateMenuItems, 0);
+				autoUpdateToolStripMenuItem.DropDown.Closing += autoUpdateMenuDropDowns_Closing;
+				autoUpdateToolStripMenuItem.DropDown.Opening += autoUpdateMenuDropDowns_Opening;
+				enableToolStripMenuItem.MouseDown += autoUpdateMenuPreventClosing_MouseDown;
+				enableToolStripMenuItem.Click += autoUpdateGroupsToolStripMenuItem_Click;
 			}
 
 			autoUpdateToolStripMenuItem.DropDownItems.Clear();
+			_toolStripAutoUpdateDict.Clear();
 			foreach (KeyValuePair<AutoUpdateGroups, string> pair in _obderen294X.AutoUpdateGroupsEnum)
 			{
 				AutoUpdateGroups tag = pair.Key;
@@ -221,10 +226,6 @@ namespace ALVAZA
 
 			autoUpdateToolStripMenuItem.DropDownItems.AddRange(
 				_defaultAutoUpdateMenuItems.Where(o => !(o is ToolStripSeparator)).ToArray());
-			autoUpdateToolStripMenuItem.DropDown.Closing += autoUpdateMenuDropDowns_Closing;
-			autoUpdateToolStripMenuItem.DropDown.Opening += autoUpdateMenuDropDowns_Opening;
-			enableToolStripMenuItem.MouseDown += autoUpdateMenuPreventClosing_MouseDown;
-			enableToolStripMenuItem.Click += autoUpdateGroupsToolStripMenuItem_Click;
 		}
 
 		private void autoUpdateMenuDropDowns_Opening(object sender, System.ComponentModel.CancelEventArgs e)

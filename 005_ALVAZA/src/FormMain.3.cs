@@ -316,25 +316,25 @@ namespace ALVAZA
 
    var yUnitIvpt = new[]
                    {
-                    OBDEREN2947_8_9.Mem2947.AtomUnit[144], // I1
-                    OBDEREN2947_8_9.Mem2947.AtomUnit[160], // I2
-                    OBDEREN2947_8_9.Mem2947.AtomUnit[147], // P
+                    OBDEREN2947_8_9.Mem2947.AtomUnit[144], // I
                     OBDEREN2947_8_9.Mem2947.AtomUnit[162], // V
+                    OBDEREN2947_8_9.Mem2947.AtomUnit[147], // P
+                    OBDEREN2947_8_9.Mem2947.AtomUnit[164], // T
                    };
 
    var yAxesDesc = new[]
                    {
                     descIvpt[0].Split(new[] {" ("}, StringSplitOptions.RemoveEmptyEntries)[0],
-                    descIvpt[1].Split(new[] {" ("}, StringSplitOptions.RemoveEmptyEntries)[0],
+                    descIvpt[3].Split(new[] {" ("}, StringSplitOptions.RemoveEmptyEntries)[0],
                     descIvpt[2].Split(new[] {" ("}, StringSplitOptions.RemoveEmptyEntries)[0],
-                    descIvpt[3].Split(new[] {" ("}, StringSplitOptions.RemoveEmptyEntries)[0]
+                    descIvpt[4].Split(new[] {" ("}, StringSplitOptions.RemoveEmptyEntries)[0]
                    };
 
    var axisPositionX = new[] {"Left", "Right", "Left", "Right"};
 
    // axisIds[i] picks the y axis for atomValues[i] and must be one of the ids added above. All
    // channels share the time axis "t".
-   var axisIds = new[] {"I", "V", "P", "T", "V"};
+   var axisIds = new[] {"I", "I", "P", "V", "T"};
    var axisX = new[] {"t", "t", "t", "t", "t"};
 
    // == Setup ==

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
@@ -102,7 +103,7 @@ namespace ALVAZA
       Scope plotView;
       // The view must already exist through AddPlotView; otherwise nothing is added.
       if (!_sparePlotViews.TryGetValue(plotViewName, out plotView)) return; // no op
-      if (_sparePlots == null) _sparePlots = new Dictionary<string, Scope>();
+      if (_sparePlots == null) _sparePlots = new ConcurrentDictionary<string, Scope>();
       if (_sparePlots.ContainsKey(plotName)) return; // no op
 
       // Only make the first channel of a plot view visible by default
@@ -235,7 +236,7 @@ namespace ALVAZA
       MultimeterView dmmView;
       // The view must be created with AddMultimeterView first; otherwise this returns null.
       if (!_spareMultimeterViews.TryGetValue(dmmViewName, out dmmView)) return null; // no op
-      if (_spareMultimeters == null) _spareMultimeters = new Dictionary<string, Multimeter>();
+      if (_spareMultimeters == null) _spareMultimeters = new ConcurrentDictionary<string, Multimeter>();
       // For a duplicate name, the existing meter is returned unchanged.
       if (_spareMultimeters.TryGetValue(dmmName, out spareMultimeter)) return spareMultimeter;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -119,11 +120,12 @@ namespace ALVAZA
 		private bool _autoUpdateRunning;
 		private double _autoUpdateTime = 0.1;
 		private bool _autoUpdateMenuAllowClose = true;
-		private Dictionary<string, Multimeter> _spareMultimeters;
+		// read on the source thread by the value subscriptions while the UI thread adds to them
+		private ConcurrentDictionary<string, Multimeter> _spareMultimeters;
 		private Dictionary<string, MultimeterView> _spareMultimeterViews;
 		private IDisposable _spareMultimetersFilter;
 		private Dictionary<string, Scope> _sparePlotViews;
-		private Dictionary<string, Scope> _sparePlots;
+		private ConcurrentDictionary<string, Scope> _sparePlots;
 		private IDisposable _sparePlotsFilter;
 		private ToolWindow _dockPanelActiveTwdw;
 		private bool _clearAllPlotsSucceeded;
