@@ -41,6 +41,12 @@ namespace Tests
                 .Invoke(c, new object[] { new KeyEventArgs(key) });
         }
 
+        private static void DoubleClick(Control c)
+        {
+            typeof(Control).GetMethod("OnDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(c, new object[] { EventArgs.Empty });
+        }
+
         /// <summary>Runs action on the next timer tick, i.e. inside the modal loop a click opens.</summary>
         private static void WhenModal(Func<bool> action)
         {
@@ -74,6 +80,10 @@ namespace Tests
                     var layout = (ConsoleLayout)console.ConsoleLayoutControl;
                     var output = console.InternalConsoleControl.InternalRichTextBox;
 
+                    // a double-click on the still empty history recalls nothing
+                    DoubleClick(layout.TextBoxCommandHistory);
+                    Assert.Equal("", layout.TextBoxCommand.Text);
+
                     // a typed command runs on the worker and its result line shows
                     layout.TextBoxCommand.Text = "device.GetPhyLsb(144)";
                     PressKey(layout.TextBoxCommand, Keys.Return);
@@ -86,6 +96,11 @@ namespace Tests
                     PressKey(layout.TextBoxCommand, Keys.Up);
                     Assert.Equal("device.GetPhyLsb(144)", layout.TextBoxCommand.Text);
                     Assert.DoesNotContain("x", layout.TextBoxCommandHistory.Lines);
+                    // a double-click recalls the line under the caret
+                    layout.TextBoxCommand.Text = "";
+                    layout.TextBoxCommandHistory.Select(layout.TextBoxCommandHistory.Text.IndexOf("GetPhyLsb", StringComparison.Ordinal), 0);
+                    DoubleClick(layout.TextBoxCommandHistory);
+                    Assert.Equal("device.GetPhyLsb(144)", layout.TextBoxCommand.Text);
 
                     // filter: the dialog unchecks the device's sender type
                     device.PublishMessage(MsgType.Info, "device line one");

@@ -161,7 +161,8 @@ namespace OBDEREN.Controls.Console
         {
             var selStart = _textBoxCommandHistory.SelectionStart;
 
-            if (selStart < 0)
+            // Nothing to recall in an empty history or past its last character.
+            if (selStart < 0 || selStart >= _textBoxCommandHistory.TextLength)
                 return;
 
             // selEnd becomes the last character before the next line break, or the last character
@@ -690,9 +691,15 @@ namespace OBDEREN.Controls.Console
                 // Closes both the log file and the history file.
                 FileCleanUp();
 
+                // The log is closed above; Time stamp (the first item) and File ignore filter keep
+                // their settings, so their check marks stay.
                 if (InternalConsoleControl.InternalRichTextBox.ContextMenu != null)
+                {
                     foreach (var mio in InternalConsoleControl.InternalRichTextBox.ContextMenu.MenuItems)
                         ((MenuItem)mio).Checked = false;
+                    InternalConsoleControl.InternalRichTextBox.ContextMenu.MenuItems[0].Checked = IsTimestamped;
+                    _logAllToFileMenuItem.Checked = LogAllToFile;
+                }
 
 
                 ExpertEnabled = false;
