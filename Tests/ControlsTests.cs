@@ -101,6 +101,11 @@ namespace Tests
                     layout.TextBoxCommandHistory.Select(layout.TextBoxCommandHistory.Text.IndexOf("GetPhyLsb", StringComparison.Ordinal), 0);
                     DoubleClick(layout.TextBoxCommandHistory);
                     Assert.Equal("device.GetPhyLsb(144)", layout.TextBoxCommand.Text);
+                    // on the empty line that each command's line break leaves first, nothing is recalled
+                    layout.TextBoxCommand.Text = "";
+                    layout.TextBoxCommandHistory.Select(0, 0);
+                    DoubleClick(layout.TextBoxCommandHistory);
+                    Assert.Equal("", layout.TextBoxCommand.Text);
 
                     // filter: the dialog unchecks the device's sender type
                     device.PublishMessage(MsgType.Info, "device line one");

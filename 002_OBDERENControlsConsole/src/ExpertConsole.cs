@@ -188,6 +188,10 @@ namespace OBDEREN.Controls.Console
 
             var stp = selStart + Environment.NewLine.Length;
             var sel = selEnd - stp + 1;
+            // With the caret on a line break (an empty line, or right of a line's text) the walk
+            // stops at once and nothing is recalled.
+            if (sel < 0)
+                return;
 
             _textBoxCommandHistory.Select(stp, sel);
 
