@@ -12,7 +12,7 @@
 set -u
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 SHIM=$ROOT/stubs/libptyioctl.so
-EXE=$ROOT/005_ALVAZA/bin/Debug/net48/ALVAZA.exe
+EXE=$ROOT/ALVAZA/bin/Debug/net48/ALVAZA.exe
 PORT=${ALVAZA_PORT:-/dev/ttyUSB0}
 FPGA_PORT=${ALVAZA_FPGA_PORT:-/dev/ttyUSB1}
 STANDIN_OPTS=${STANDIN_OPTS:---current 1.5 --voltage 5}
@@ -22,7 +22,7 @@ STANDIN_PIDS=()
 CURRENT=""
 
 [ -f "$SHIM" ] || gcc -shared -fPIC -o "$SHIM" "$ROOT/stubs/ptyioctl.c" -ldl || exit 1
-[ -f "$EXE" ] || dotnet build "$ROOT/005_ALVAZA/ALVAZA.csproj" || exit 1
+[ -f "$EXE" ] || dotnet build "$ROOT/ALVAZA/ALVAZA.csproj" || exit 1
 
 # value of key= among the arguments (key in any case), empty when absent
 opt() {

@@ -2,7 +2,7 @@
 for the OBDEREN2949 also the isoSPI daisy chain of cell monitors behind it.
 
 It computes what the chip would, on the register map the device class defines
-(006_OBDERENMixedSignalDevices/src/Mem2947.cs, Mem2949.cs): 9-bit addresses, page 1 (256..511)
+(OBDEREN.MixedSignalDevices/src/Mem2947.cs, Mem2949.cs): 9-bit addresses, page 1 (256..511)
 selected through PAGE (0xFF, on both pages); multi-byte atoms MSB first; reads and writes
 auto-increment within the page. The inputs (--current A, --voltage V, or set_inputs from the lab
 board) are measured while the chip runs: currents, voltage, power, die temperature, supply;
