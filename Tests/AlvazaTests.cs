@@ -20,7 +20,7 @@ using Timer = System.Windows.Forms.Timer;
 namespace Tests
 {
 	/// <summary>
-	/// The program's jobs (JOBS.md 1-15) through FormMain as Program creates it, against the board
+	/// The program's menus, views and console through FormMain as Program creates it, against the board
 	/// stand-in on /dev/ttyUSB50..59 (run under Xvfb with the ioctl shim preloaded).
 	/// </summary>
 	public class AlvazaTests : IDisposable
