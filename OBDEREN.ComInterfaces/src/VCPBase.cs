@@ -277,10 +277,10 @@ namespace OBDEREN.ComInterfaces
                     PublishMessage(MsgType.Warning, txt);
                 }
             }
-            var n = "Device wasn't found";
-            diagMsg += Environment.NewLine + n;
+            var msg = "Device wasn't found";
+            diagMsg += Environment.NewLine + msg;
             
-            PublishMessage(MsgType.Error, n);
+            PublishMessage(MsgType.Error, msg);
             RaiseConnectedChangedEvent(false, errDevCon + diagMsg);
             return false;
         }
