@@ -66,8 +66,7 @@ namespace OBDEREN.Controls.Console
 
         public ExpertConsole(TbBase testbench, Action<IDisposable, bool> addRemoveDisposable)
         {
-            // ReSharper disable once SuspiciousTypeConversion.Global
-            System.Console.SetOut((TextWriter)testbench);
+            System.Console.SetOut(testbench);
             TestBench = testbench;
             IsTimestamped = true;
             HistoryFileName = testbench.HistoryFile;
