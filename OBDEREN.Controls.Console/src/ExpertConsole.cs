@@ -281,8 +281,7 @@ namespace OBDEREN.Controls.Console
                         _cmdIndex = maxIndex;
                 }
 
-                var histStr = _textBoxCommandHistory.Lines[_cmdIndex];
-                _textBoxCommand.Text = histStr;
+                _textBoxCommand.Text = _textBoxCommandHistory.Lines[_cmdIndex];
             }
 
             e.Handled = true;
@@ -620,8 +619,7 @@ namespace OBDEREN.Controls.Console
                 var sr = fileInfo.OpenText();
                 // The seek comes before the first read, while the reader holds no buffered data.
                 sr.BaseStream.Seek(len - seekLen, SeekOrigin.Begin);
-                var rt = sr.ReadToEnd();
-                _textBoxCommandHistory.Text = rt;
+                _textBoxCommandHistory.Text = sr.ReadToEnd();
                 sr.Close();
                 sr.Dispose();
             }
