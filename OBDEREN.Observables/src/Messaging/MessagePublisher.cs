@@ -120,8 +120,7 @@ namespace OBDEREN.Observables.Messaging
 
 			if (format.HasFlag(StringFormat.TimeStamp))
 			{
-				var d = this._timeStamp;
-				ret = d.ToString("HH:mm:ss.fff") + StringSeparator + ret;
+				ret = this._timeStamp.ToString("HH:mm:ss.fff") + StringSeparator + ret;
 			}
 			return ret;
 		}
