@@ -189,9 +189,9 @@ namespace ALVAZA
 
    _compDisp.Add(evTrackSsht.Subscribe(x =>
                                        {
-                                        var ox = ((OBDEREN2947_8_9.Mem2947.AtomValues)x.OName).ToString();
-                                        var oxv = (double)x.OVal;
-                                        _plotEc.PlotControl.UpdateTrackThreshold(ox, oxv);
+                                        var name = ((OBDEREN2947_8_9.Mem2947.AtomValues)x.OName).ToString();
+                                        var val = (double)x.OVal;
+                                        _plotEc.PlotControl.UpdateTrackThreshold(name, val);
                                        }));
 
    // Both plots share this handler.
@@ -231,20 +231,20 @@ namespace ALVAZA
    if (!_valuesEc[channelIndex.Channel].AllFlags)
     return;
 
-   var eroi = _valuesEc[channelIndex.Channel].EKey;
-   var croi = _valuesEc[channelIndex.Channel].CKey;
+   var eKey = _valuesEc[channelIndex.Channel].EKey;
+   var cKey = _valuesEc[channelIndex.Channel].CKey;
 
 
 
-   if (!string.IsNullOrWhiteSpace(croi))
+   if (!string.IsNullOrWhiteSpace(cKey))
    {
     // The SSHT value (slot 2) is the x coordinate for both the charge and the energy point. Their
     // channels were set up with BL1MU/BL2MU as the x axis.
-    _plotEc.PlotControl.UpdateChannel(croi, _valuesEc[channelIndex.Channel].Cetb[0], _valuesEc[channelIndex.Channel].Cetb[2]);
+    _plotEc.PlotControl.UpdateChannel(cKey, _valuesEc[channelIndex.Channel].Cetb[0], _valuesEc[channelIndex.Channel].Cetb[2]);
    }
-   if (!string.IsNullOrWhiteSpace(eroi))
+   if (!string.IsNullOrWhiteSpace(eKey))
    {
-    _plotEc.PlotControl.UpdateChannel(eroi, _valuesEc[channelIndex.Channel].Cetb[1], _valuesEc[channelIndex.Channel].Cetb[2]);
+    _plotEc.PlotControl.UpdateChannel(eKey, _valuesEc[channelIndex.Channel].Cetb[1], _valuesEc[channelIndex.Channel].Cetb[2]);
    }
 
    // Clearing the flags makes the next point wait for a fresh value from all three sources.
@@ -414,9 +414,9 @@ namespace ALVAZA
 
    _compDisp.Add(evTrack.Subscribe(x =>
                                    {
-                                    var ox = ((OBDEREN2947_8_9.Mem2947.AtomValues)x.OName).ToString();
-                                    var oxv = (double)x.OVal;
-                                    _plotIvpt.PlotControl.UpdateTrackThreshold(ox, oxv);
+                                    var name = ((OBDEREN2947_8_9.Mem2947.AtomValues)x.OName).ToString();
+                                    var val = (double)x.OVal;
+                                    _plotIvpt.PlotControl.UpdateTrackThreshold(name, val);
                                    }));
 
    _plotIvpt.PlotControl.ThresholdUpdateEvent += PlotControl_ThresholdUpdateEvent;
