@@ -231,9 +231,9 @@ namespace ALVAZA
         {
             // Keys that do not parse as a tAtomValues name are ignored. The parsed enum's int is
             // used as the device address for the write.
-            if (!e.Key.TryParseEnum(new[] {_obderen294X.tAtomValues}, out object tpe)) { return; }
+            if (!e.Key.TryParseEnum(new[] {_obderen294X.tAtomValues}, out object atomValue)) { return; }
 
-            int cptr = (int) tpe;
+            int cptr = (int) atomValue;
             _obderen294X.AsyncDeviceWriter(cptr, e.Val);
         }
 
@@ -485,11 +485,11 @@ namespace ALVAZA
                 .ObserveOn(_context)
                 .Subscribe(x =>
                 {
-                    AlertSlaveResponse aX = (AlertSlaveResponse)x.OName;
+                    AlertSlaveResponse response = (AlertSlaveResponse)x.OName;
                     // For responses with an address, the byte is the responding address and is
                     // shown in hex.
-                    byte t = (byte)x.OVal;
-                    switch (aX)
+                    byte address = (byte)x.OVal;
+                    switch (response)
                     {
                         case AlertSlaveResponse.No_Response:
                             mainOpCtrl.AraForeColor = Color.Red;
@@ -501,11 +501,11 @@ namespace ALVAZA
                             break;
                         case AlertSlaveResponse.AnotherSlave:
                             mainOpCtrl.AraForeColor = Color.DarkOrange;
-                            mainOpCtrl.AraResponse = $"Response from other slave at address 0x{t:X}";
+                            mainOpCtrl.AraResponse = $"Response from other slave at address 0x{address:X}";
                             break;
                         case AlertSlaveResponse.OBDEREN2947:
                             mainOpCtrl.AraForeColor = Color.Green;
-                            mainOpCtrl.AraResponse = $"Response from OBDEREN2947 at address 0x{t:X}";
+                            mainOpCtrl.AraResponse = $"Response from OBDEREN2947 at address 0x{address:X}";
                             break;
                         default:
                             mainOpCtrl.AraForeColor = Color.Red;
