@@ -202,11 +202,11 @@ namespace ALVAZA
 			foreach (KeyValuePair<AutoUpdateGroups, string> pair in _obderen294X.AutoUpdateGroupsEnum)
 			{
 				AutoUpdateGroups tag = pair.Key;
-				var comp = new ToolStripMenuItem(pair.Value);
-				comp.Click += autoUpdateGroupsToolStripMenuItem_Click;
-				comp.MouseDown += autoUpdateMenuPreventClosing_MouseDown;
-				autoUpdateToolStripMenuItem.DropDownItems.Add(comp);
-				_toolStripAutoUpdateDict.Add(comp, tag);
+				var menuItem = new ToolStripMenuItem(pair.Value);
+				menuItem.Click += autoUpdateGroupsToolStripMenuItem_Click;
+				menuItem.MouseDown += autoUpdateMenuPreventClosing_MouseDown;
+				autoUpdateToolStripMenuItem.DropDownItems.Add(menuItem);
+				_toolStripAutoUpdateDict.Add(menuItem, tag);
 			}
 
 			// Order in the menu is group items, separators, the FIFO count box (OBDEREN2949 only),
@@ -281,22 +281,22 @@ namespace ALVAZA
 			{
 				// Enable is cleared only when no other group item is still checked. The scan stops
 				// at the first checked one.
-				bool anyClick = false;
+				bool anyChecked = false;
 				foreach (object item in autoUpdateToolStripMenuItem.DropDownItems)
 				{
-					var menuItems = item as ToolStripMenuItem;
-					if (menuItems == null) continue;
-					if (menuItems != enableToolStripMenuItem)
+					var menuItem = item as ToolStripMenuItem;
+					if (menuItem == null) continue;
+					if (menuItem != enableToolStripMenuItem)
 					{
-						anyClick |= menuItems.Checked;
-						if (anyClick)
+						anyChecked |= menuItem.Checked;
+						if (anyChecked)
 						{
 							break;
 						}
 					}
 				}
 
-				if (!anyClick)
+				if (!anyChecked)
 				{
 					enableToolStripMenuItem.Checked = false;
 				}
@@ -352,16 +352,16 @@ namespace ALVAZA
 					// the last group in the dictionary.
 					if (!_toolStripAutoUpdateDict.Any(x => x.Key.Checked))
 					{
-						var f = _toolStripAutoUpdateDict.FirstOrDefault(x => x.Value
-						                                                     ==
-						                                                     _obderen294X.AutoUpdateDefaultGroup);
-						if (f.Key == null)
+						var defaultMenu = _toolStripAutoUpdateDict.FirstOrDefault(x => x.Value
+						                                                               ==
+						                                                               _obderen294X.AutoUpdateDefaultGroup);
+						if (defaultMenu.Key == null)
 						{
-							f = _toolStripAutoUpdateDict.Last();
+							defaultMenu = _toolStripAutoUpdateDict.Last();
 						}
 
-						if (f.Key == null) return;
-						autoUpdateGroupsToolStripMenuItem_Click(f.Key, null);
+						if (defaultMenu.Key == null) return;
+						autoUpdateGroupsToolStripMenuItem_Click(defaultMenu.Key, null);
 					}
 
 					if (_obderen294X.GetDictSleep)
@@ -369,7 +369,7 @@ namespace ALVAZA
 						_obderen294X.AsyncChkSleepWakeUp();
 					}
 
-					Func<bool> f1 = includeDMMs
+					Func<bool> pollFunc = includeDMMs
 						? ()
 							=>
 						{
@@ -380,7 +380,7 @@ namespace ALVAZA
 					// The flag is set before enqueueing so that a stop request sees the run as
 					// active.
 					_autoUpdateRunning = true;
-					_testbench.BackgrWorker.EnqueueRun(f1, TimeSpan.FromSeconds(_autoUpdateTime));
+					_testbench.BackgrWorker.EnqueueRun(pollFunc, TimeSpan.FromSeconds(_autoUpdateTime));
 				}
 			}
 			else
@@ -404,12 +404,12 @@ namespace ALVAZA
 			try
 			{
 				var t = Duration.Parse(updateTimeToolStripTextBox.Text);
-				double num = t.As(DurationUnit.Second);
+				double seconds = t.As(DurationUnit.Second);
 				// On a parse failure or an out-of-range value, _autoUpdateTime is left unchanged
 				// and the text is selected for correction.
-				if (num.IsBetweenII(AutoUpdateTimeMin, AutoUpdateTimeMax))
+				if (seconds.IsBetweenII(AutoUpdateTimeMin, AutoUpdateTimeMax))
 				{
-					_autoUpdateTime = num;
+					_autoUpdateTime = seconds;
 					return true;
 				}
 			}
