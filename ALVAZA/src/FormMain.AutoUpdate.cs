@@ -170,7 +170,6 @@ namespace ALVAZA
 			flowLayoutPanel1.Controls.Add(_atomRegGrid);
 			_atomRegGrid.Tag = "Register Map";
 			IDisposable updateRegGridSubscr = _allObservable
-				.Cast<BaseObsVal>()
 				.Where(obsval => obsval.SenderBaseType
 				                 == typeof(DeviceBase))
 				.Where(obsval => obsval.NameType == _obderen294X.tAtomRegs
@@ -376,7 +375,7 @@ namespace ALVAZA
 							_testbench.ReadAllInstruments();
 							return _obderen294X.AutoUpdate();
 						}
-						: ( Func<bool> ) (() => _obderen294X.AutoUpdate());
+						: () => _obderen294X.AutoUpdate();
 					// The flag is set before enqueueing so that a stop request sees the run as
 					// active.
 					_autoUpdateRunning = true;

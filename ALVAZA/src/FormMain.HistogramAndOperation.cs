@@ -81,7 +81,6 @@ namespace ALVAZA
             // lookup runs for every value, so a channel changed by HistoSetChannel applies from
             // the next value on. ObserveOn moves plot updates to the UI context.
             var subHisto = _allObservable
-                .Cast<BaseObsVal>()
                 .Select(obsval => new {obsval, index = _histoChannelObj.IndexOf(obsval.OName)})
                 .Where(a => a.index != -1)
                 .Select(a => new histoObsVal {obsVal = a.obsval, index = a.index})
@@ -142,7 +141,6 @@ namespace ALVAZA
             HistoPlot.PlotControl.AddChannelSelectTextBox(_histoChannelStr[1], s => HistoSetChannel(s, 1), atomRegisterNames);
 
             var subHisto = _allObservable
-                .Cast<BaseObsVal>()
                 .Select(obsval => new { obsval, index = _histoChannelObj.IndexOf(obsval.OName) })
                 .Where(a => a.index != -1)
                 .Select(a => new histoObsVal { obsVal = a.obsval, index = a.index })
@@ -210,7 +208,7 @@ namespace ALVAZA
             {
                 HistoPlot.PlotControl.UpdateHisto(_histoChannelStr[inVal.index], hist.Select(s => s.Tag));
             }
-            else if ((inVal.obsVal.OVal as bool?) is bool b)
+            else if (inVal.obsVal.OVal is bool b)
             {
                 HistoPlot.PlotControl.PlotIndicator(b);
             }
@@ -435,7 +433,6 @@ namespace ALVAZA
                 // Only double values of the listed names pass, so the double cast below cannot
                 // fail. Filtering on NameType first keeps the int cast of OName to atom values.
                 var subNtc = _allObservable
-                    .Cast<BaseObsVal>()
                     .Where(obsval => obsval.NameType == _obderen294X.tAtomValues)
                     .Where(obsval => atomNtcRsnsVals.Contains((int)obsval.OName) && obsval.OVal is double)
                     .ObserveOn(_context)
@@ -449,7 +446,6 @@ namespace ALVAZA
             // be a boxed byte exactly, or the cast throws. Registers without an entry in
             // actionDict are ignored.
             var subReg = _allObservable
-                .Cast<BaseObsVal>()
                 .Where(obsval => obsval.NameType == _obderen294X.tRegDevice)
                 .Where(obsval => actionDict.ContainsKey((int)obsval.OName))
                 .ObserveOn(_context)
@@ -480,7 +476,6 @@ namespace ALVAZA
             mainOpCtrl.RemoveAllControls2949();
 
             var subResp = _allObservable
-                .Cast<BaseObsVal>()
                 .Where(obsval => obsval.NameType == typeof(AlertSlaveResponse))
                 .ObserveOn(_context)
                 .Subscribe(x =>

@@ -157,7 +157,6 @@ namespace ALVAZA
    // == Subscriptions ==
    // Set the plot data
    var evEc = _allObservable
-              .Cast<BaseObsVal>()
               .Where(obsval => obsval.NameType == _obderen294X.tAtomValues)
               .Where(obsval => (OBDEREN2947_8_9.Mem2947.AtomValues)obsval.OName <= OBDEREN2947_8_9.Mem2947.AtomValues.SSHT2)
               .ObserveOn(_context);
@@ -182,7 +181,6 @@ namespace ALVAZA
                            };
 
    var evTrackSsht = _allObservable
-                     .Cast<BaseObsVal>()
                      .Where(obsval => obsval.NameType == _obderen294X.tAtomValues)
                      .Where(obsval => listEcTrackThresh.Contains((OBDEREN2947_8_9.Mem2947.AtomValues)obsval.OName))
                      .ObserveOn(_context);
@@ -376,7 +374,6 @@ namespace ALVAZA
                   };
 
    var evPlotIvpt = _allObservable
-                    .Cast<BaseObsVal>()
                     .Where(obsval => obsval.NameType == _obderen294X.tAtomValues)
                     .Where(obsval => listIvpt.Contains((OBDEREN2947_8_9.Mem2947.AtomValues)obsval.OName))
                     .ObserveOn(_context);
@@ -407,7 +404,6 @@ namespace ALVAZA
                              };
 
    var evTrack = _allObservable
-                 .Cast<BaseObsVal>()
                  .Where(obsval => obsval.NameType == _obderen294X.tAtomValues)
                  .Where(obsval => listIvptTrackThresh.Contains((OBDEREN2947_8_9.Mem2947.AtomValues)obsval.OName))
                  .ObserveOn(_context);

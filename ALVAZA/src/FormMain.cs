@@ -143,7 +143,7 @@ namespace ALVAZA
 			_plotEc.PlotControl.SetOrAddThreshold(OBDEREN2947_8_9.Mem2949.AtomValues.CH4_Energy.ToString(), OBDEREN2947_8_9.Mem2949.AtomValues.CH4_EnergyAlertLevMin.ToString(), OBDEREN2947_8_9.Mem2949.AtomValues.CH4_EnergyAlertLevMax.ToString(), PlotCtrl.ThreshSel.MaxMin);
 
 			// threshold update
-			IDisposable subscrPlotEc = _allObservable.Cast<BaseObsVal>()
+			IDisposable subscrPlotEc = _allObservable
 				.Where(obsval => obsval.NameType == this._obderen294X.tAtomValues) // only telemetry values
 										 .Where(obsval => (int)obsval.OName <= (int)OBDEREN2947_8_9.Mem2949.AtomValues.CH4_Timestamp)
 										 .ObserveOn(this._context)
@@ -163,7 +163,7 @@ namespace ALVAZA
 					OBDEREN2947_8_9.Mem2949.AtomValues.CH2_EnergyAlertLevMax, OBDEREN2947_8_9.Mem2949.AtomValues.CH2_EnergyAlertLevMin,
 					OBDEREN2947_8_9.Mem2949.AtomValues.CH4_EnergyAlertLevMax, OBDEREN2947_8_9.Mem2949.AtomValues.CH4_EnergyAlertLevMin
 				};
-			IDisposable subscrPlotEcTrackThresh = _allObservable.Cast<BaseObsVal>()
+			IDisposable subscrPlotEcTrackThresh = _allObservable
 				.Where(obsval => obsval.NameType == this._obderen294X.tAtomValues) // only telemetry values
 				.Where(obsval => listEcTrackThresh.Contains((OBDEREN2947_8_9.Mem2949.AtomValues)obsval.OName))
 				.ObserveOn(this._context)
