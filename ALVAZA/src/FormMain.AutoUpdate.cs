@@ -187,8 +187,7 @@ namespace ALVAZA
 			// call, so later calls neither capture generated items nor attach the handlers again.
 			if (_defaultAutoUpdateMenuItems == null)
 			{
-				int i = autoUpdateToolStripMenuItem.DropDownItems.Count;
-				_defaultAutoUpdateMenuItems = new ToolStripItem[i];
+				_defaultAutoUpdateMenuItems = new ToolStripItem[autoUpdateToolStripMenuItem.DropDownItems.Count];
 				autoUpdateToolStripMenuItem.DropDownItems.CopyTo(_defaultAutoUpdateMenuItems, 0);
 				autoUpdateToolStripMenuItem.DropDown.Closing += autoUpdateMenuDropDowns_Closing;
 				autoUpdateToolStripMenuItem.DropDown.Opening += autoUpdateMenuDropDowns_Opening;
@@ -255,11 +254,9 @@ namespace ALVAZA
 
 				foreach (KeyValuePair<ToolStripMenuItem, AutoUpdateGroups> other in others)
 				{
-					ToolStripMenuItem menuItem = other.Key;
-					AutoUpdateGroups updateGroup = other.Value;
 					// While "Fast all" is active, the other fast groups can't be toggled on their
 					// own.
-					menuItem.Enabled = !_obderen294X.GetDictFastSSHTEnabled;
+					other.Key.Enabled = !_obderen294X.GetDictFastSSHTEnabled;
 				}
 			}
 		}

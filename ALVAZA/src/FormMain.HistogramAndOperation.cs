@@ -231,8 +231,7 @@ namespace ALVAZA
             // used as the device address for the write.
             if (!e.Key.TryParseEnum(new[] {_obderen294X.tAtomValues}, out object atomValue)) { return; }
 
-            int cptr = (int) atomValue;
-            _obderen294X.AsyncDeviceWriter(cptr, e.Val);
+            _obderen294X.AsyncDeviceWriter((int) atomValue, e.Val);
         }
 
         private void ClearAllPlots()

@@ -431,9 +431,7 @@ namespace ALVAZA
 
    if (tsObsVal.OVal is bool)
    {
-    var b = (bool)tsObsVal.OVal;
-
-    _plotFifos.PlotControl.PlotIndicator(b);
+    _plotFifos.PlotControl.PlotIndicator((bool)tsObsVal.OVal);
    }
    else if (tsObsVal.OVal is ObjectContainer<int, double>[])
    {
