@@ -64,7 +64,7 @@ namespace ALVAZA
    // Description indices 0, 6, 16, 22 match atomValues in order. descEc, atomValues, plotsEc and
    // descBlt are read with the same index i.
    var descEc = new[]
-                {OBDEREN2947_8_9.Mem2947.Description[0], OBDEREN2947_8_9.Mem2947.Description[6], OBDEREN2947_8_9.Mem2947.Description[16], OBDEREN2947_8_9.Mem2947.Description[22]};
+                {OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomValues.CNT1], OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomValues.ENERGY1], OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomValues.CNT2], OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomValues.ENERGY2]};
 
    var yAxisEc = new[] {true, true, true, true};
 
@@ -110,7 +110,7 @@ namespace ALVAZA
                     OBDEREN2947_8_9.Mem2947.AtomRegs.BL2MU.ToString() // 28
                    };
 
-   var fullDescBlt = new[] {OBDEREN2947_8_9.Mem2947.Description[12], OBDEREN2947_8_9.Mem2947.Description[28]};
+   var fullDescBlt = new[] {OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomRegs.BL1MU], OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomRegs.BL2MU]};
 
    // The first word has every trailing '1' or '2' trimmed, so both channels share one axis label:
    // "Cnt1" becomes "Cnt". BL labels keep the text before " (".
@@ -124,10 +124,10 @@ namespace ALVAZA
 
    var yUnitEc = new[]
                  {
-                  OBDEREN2947_8_9.Mem2947.AtomUnit[0], // CNT1
-                  OBDEREN2947_8_9.Mem2947.AtomUnit[6], // ENERGY1
-                  OBDEREN2947_8_9.Mem2947.AtomUnit[12], // BL1MU
-                  OBDEREN2947_8_9.Mem2947.AtomUnit[28], // BL2MU
+                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.CNT1], // CNT1
+                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.ENERGY1], // ENERGY1
+                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomRegs.BL1MU], // BL1MU
+                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomRegs.BL2MU], // BL2MU
                  };
 
    var axisPositionX = new[] {"Left", "Right", "Bottom", "Bottom"};
@@ -302,8 +302,8 @@ namespace ALVAZA
 
    var descIvpt = new[]
                   {
-                   OBDEREN2947_8_9.Mem2947.Description[144], OBDEREN2947_8_9.Mem2947.Description[160], OBDEREN2947_8_9.Mem2947.Description[147],
-                   OBDEREN2947_8_9.Mem2947.Description[162], OBDEREN2947_8_9.Mem2947.Description[164]
+                   OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomValues.CURRENT1], OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomValues.CURRENT2], OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomValues.POWER],
+                   OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomValues.PASVOLT], OBDEREN2947_8_9.Mem2947.Description[(int)OBDEREN2947_8_9.Mem2947.AtomValues.DIETEMP]
                   };
 
    // Panning is enabled for every channel except DIETEMP.
@@ -314,10 +314,10 @@ namespace ALVAZA
 
    var yUnitIvpt = new[]
                    {
-                    OBDEREN2947_8_9.Mem2947.AtomUnit[144], // I
-                    OBDEREN2947_8_9.Mem2947.AtomUnit[162], // V
-                    OBDEREN2947_8_9.Mem2947.AtomUnit[147], // P
-                    OBDEREN2947_8_9.Mem2947.AtomUnit[164], // T
+                    OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.CURRENT1], // I
+                    OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.PASVOLT], // V
+                    OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.POWER], // P
+                    OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.DIETEMP], // T
                    };
 
    var yAxesDesc = new[]
