@@ -209,12 +209,12 @@ namespace ALVAZA
       if (_obderen294X.IsoDaisyChainLength68xx > 0)
       {
         // This is null when no menu item maps to N1.
-        var autoNeg1 = _toolStripAutoUpdateDict.Where(kv => kv.Value == MixedSignal.AutoUpdateGroups.N1).Select(kv => kv.Key).FirstOrDefault();
+        var cellMonitorsItem = _toolStripAutoUpdateDict.Where(kv => kv.Value == MixedSignal.AutoUpdateGroups.N1).Select(kv => kv.Key).FirstOrDefault();
         // enable update only if we have least one cell monitor
-        if (autoNeg1 != null && !autoNeg1.Checked)
+        if (cellMonitorsItem != null && !cellMonitorsItem.Checked)
         {
           var autoGroupMenuItemsGuiChecked = enableToolStripMenuItem.Checked;   // protect this value because autoUpdateGroupsToolStripMenuItem_Click may change it
-          autoUpdateGroupsToolStripMenuItem_Click(autoNeg1, null);
+          autoUpdateGroupsToolStripMenuItem_Click(cellMonitorsItem, null);
           enableToolStripMenuItem.Checked = autoGroupMenuItemsGuiChecked;       // Set bench original Checked value
         }
       }

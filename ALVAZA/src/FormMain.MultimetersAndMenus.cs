@@ -316,15 +316,15 @@ namespace ALVAZA
                 }
                 else
                 {
-                    byte fracBits;
+                    byte size;
                     bool iBit;
                     bool isSigned;
                     bool roundOut;
-                    _obderen294X.GetAtomFormatSize(addr, out fracBits, out isSigned, out roundOut, out iBit);
-                    // fracBits is multiplied by 8 here, so it counts bytes. A signed value gives
+                    _obderen294X.GetAtomFormatSize(addr, out size, out isSigned, out roundOut, out iBit);
+                    // size is multiplied by 8 here, so it counts bytes. A signed value gives
                     // up one bit for the sign: 4 signed bytes give 31 bits, so the full scale is
                     // (2^31 - 1) LSBs.
-                    int totBits = 8 * fracBits - (isSigned ? 1 : 0);
+                    int totBits = 8 * size - (isSigned ? 1 : 0);
                     // This is the largest magnitude the register format can hold, scaled to
                     // physical units. A 1L shift keeps widths above 31 bits from overflowing an
                     // int.
@@ -495,7 +495,7 @@ namespace ALVAZA
             }
 
 
-            var c =
+            var subscription =
                 _allObservable
                 .Cast<BaseObsVal>()
                 .Select(obsval =>
@@ -521,7 +521,7 @@ namespace ALVAZA
                    );
             // The subscription is held in _compDisp, so it is disposed together with the other
             // observables when the form closes.
-            _compDisp.Add(c);
+            _compDisp.Add(subscription);
         }
 
         #region Methods
