@@ -226,23 +226,23 @@ namespace ALVAZA
                     new
                     {
                         unit= "", mm = _currentMultimeter, addr = (int) Phys.CSrc,
-                        maxLsbs = (int) (10000)
+                        maxLsbs = 10000
                     },
                     new
                     {
                         unit= "", mm = _voltageMultimeter, addr = (int) Phys.PasV,
-                        maxLsbs = (int) (10000) // ~+/- 100V
+                        maxLsbs = 10000 // ~+/- 100V
                     },
                     // maxLSB based on max(E) = FFFFFFFFDh (should never happen, and is wrong: 1 would not be lost!?)
                     new
                     {
                         unit= "", mm = _powerMultimeter, addr = (int) Phys.EPad,
-                        maxLsbs = (int) (12000)
+                        maxLsbs = 12000
                     },
                     new
                     {
                         unit= "", mm = _avgP1Multimeter, addr = (int) Phys.EPad,
-                        maxLsbs = (int) (12000)
+                        maxLsbs = 12000
                     },
 
                     new
@@ -510,7 +510,7 @@ namespace ALVAZA
                             // invoke the action.
                             return new ObjectContainer<Action<double>, BaseObsVal>(a, obsval);
                         }
-                        return (ObjectContainer<Action<double>, BaseObsVal>)null;
+                        return null;
                     })
                    .Where(x => x != null)
                    .Select(x => x)
