@@ -121,7 +121,6 @@ namespace ALVAZA
       // One subscription serves every channel. The channel is looked up per value, so channels
       // added later get data without subscribing again.
       var strObs = _allObservable
-        .Cast<BaseObsVal>()
         .Select((obsval) =>
         {
           // Values not keyed by a string name become null and are dropped by the Where below.
@@ -255,7 +254,6 @@ namespace ALVAZA
       if (_spareMultimetersFilter != null) return spareMultimeter;
 
       var strObs = _allObservable
-        .Cast<BaseObsVal>()
         .Select((obsval) =>
         {
           if (obsval.NameType != typeof(string)) return null;

@@ -497,7 +497,6 @@ namespace ALVAZA
 
             var subscription =
                 _allObservable
-                .Cast<BaseObsVal>()
                 .Select(obsval =>
                     {
                         // Only atom values whose name is in the dictionary for this derivate reach
