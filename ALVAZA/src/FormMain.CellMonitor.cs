@@ -173,8 +173,7 @@ namespace ALVAZA
     }
     public void DockPanelStoreActiveContent()
     {
-      var lastActiveContent = _dockPanel.ActiveContent;
-      _dockPanelActiveTwdw = lastActiveContent as ToolWindow;
+      _dockPanelActiveTwdw = _dockPanel.ActiveContent as ToolWindow;
     }
     public void DockPanelRestoreActiveContent()
     {
@@ -239,8 +238,7 @@ namespace ALVAZA
       // For a duplicate name, the existing meter is returned unchanged.
       if (_spareMultimeters.TryGetValue(dmmName, out spareMultimeter)) return spareMultimeter;
 
-      var dmmIdx = dmmView.AddMultimeter(dmmTitle, false);
-      spareMultimeter = dmmView.GetMultimeter(dmmIdx);
+      spareMultimeter = dmmView.GetMultimeter(dmmView.AddMultimeter(dmmTitle, false));
       spareMultimeter.DisplayForeColor = System.Drawing.Color.White;
       spareMultimeter.DisplayBackColor = System.Drawing.Color.Blue;
 
