@@ -646,7 +646,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             var bMask = bMask0;
             // This bit is masked out of every readback and log line below, so randomly setting it
             // never causes a mismatch.
-            const GPIOSTATCL reserved = (GPIOSTATCL)2;
+            const GPIOSTATCL reserved = GPIOSTATCL.RESERVED;
             var notReserved = (GPIOSTATCL)~(byte)reserved;
 
             var info = $"Start GPIOSTATCL test:{bMask}";
