@@ -86,7 +86,7 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
         /// InitDefault or any Rand* call is used.
         /// </summary>
         public TbMunduinoOBDEREN2947_8_9()
-            : base((DeviceBase)null, (ComBase)null, (BoardBase)null)
+            : base(null, null, null)
         {
         }
 
@@ -654,9 +654,9 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             if (RandBool()) // set or clear RESERVED flag randomly
             {
                 // ~notReserved equals reserved, so only the reserved bit is ever added here.
-                bMask |= (GPIOSTATCL)~notReserved;
+                bMask |= ~notReserved;
 
-                info += " rand add 0x" + ((GPIOSTATCL)~notReserved).ToString("X") +
+                info += " rand add 0x" + (~notReserved).ToString("X") +
                         " GPIOSTATCL=0x" + bMask.ToString("X");
             }
 
