@@ -386,14 +386,14 @@ namespace OBDEREN.Testbench.TbOBDEREN2947_8_9
             switch (Board.EserMode)
             {
                 case SerMode.SPI:
-                    if (!(RandGet(RandListSPIRate) is SPIRate o1))
+                    if (!(RandGet(RandListSPIRate) is SPIRate spiRate))
                         return false;
-                    Com.SPIFreq = o1;
+                    Com.SPIFreq = spiRate;
                     return true;
                 case SerMode.I2C:
-                    if (!(RandGet(RandListI2CRate) is I2CRate o2))
+                    if (!(RandGet(RandListI2CRate) is I2CRate i2cRate))
                         return false;
-                    Com.I2CFreq = o2;
+                    Com.I2CFreq = i2cRate;
                     return true;
             }
             PublishMessage(MsgType.Error,
