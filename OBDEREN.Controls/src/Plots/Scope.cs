@@ -17,9 +17,9 @@ namespace OBDEREN.Controls.Plots
         public PlotCtrl PlotControl { get; }
 
         /// <summary>Redraws the plot; true also fits all axes to the data.</summary>
-        public void RefreshPlot(bool b)
+        public void RefreshPlot(bool zoomFit)
         {
-            if (b)
+            if (zoomFit)
                 PlotControl.ZoomFit(PlotCtrl.ZoomType.TimeAndYAxis);
             else
                 PlotControl.RefreshPlot(false);
