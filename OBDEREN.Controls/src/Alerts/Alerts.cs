@@ -130,8 +130,7 @@ namespace OBDEREN.Controls.Alerts
             grid.CellClick += (s, e) =>
             {
                 if (e.RowIndex < 0 || e.ColumnIndex != ColMask) return;
-                var br = rows[e.RowIndex];
-                ToggleMask(br);
+                ToggleMask(rows[e.RowIndex]);
             };
             return grid;
         }
