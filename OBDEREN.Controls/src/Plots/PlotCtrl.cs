@@ -166,7 +166,7 @@ namespace OBDEREN.Controls.Plots
                     ai.Axis = Pane.XAxis;
                 else
                 {
-                    var list = isY2 ? (IList<Axis>)Pane.Y2AxisList.Cast<Axis>().ToList() : Pane.YAxisList.Cast<Axis>().ToList();
+                    var list = isY2 ? Pane.Y2AxisList.Cast<Axis>().ToList() : Pane.YAxisList.Cast<Axis>().ToList();
                     // The pane's first left and right axes are taken before new ones are added.
                     var used = _axes.Values.Count(a => !a.IsX && a.IsY2 == isY2);
                     ai.Index = used < list.Count ? used : isY2 ? Pane.AddY2Axis("") : Pane.AddYAxis("");
