@@ -124,10 +124,10 @@ namespace ALVAZA
 
    var yUnitEc = new[]
                  {
-                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.CNT1], // CNT1
-                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.ENERGY1], // ENERGY1
-                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomRegs.BL1MU], // BL1MU
-                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomRegs.BL2MU], // BL2MU
+                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.CNT1],
+                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomValues.ENERGY1],
+                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomRegs.BL1MU],
+                  OBDEREN2947_8_9.Mem2947.AtomUnit[(int)OBDEREN2947_8_9.Mem2947.AtomRegs.BL2MU],
                  };
 
    var axisPositionX = new[] {"Left", "Right", "Bottom", "Bottom"};
