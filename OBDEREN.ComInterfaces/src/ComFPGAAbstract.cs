@@ -510,10 +510,10 @@ namespace OBDEREN.ComInterfaces {
             DiscardOutBuffer();
             // Clears BKRSTN_BP, holds it low for 100 ms and then sets it again; the 500 ms pause
             // afterwards gives the device time to come out of reset before the next access.
-            int reg = ReadWord(AddressPointerMax) & ~(int)Reg0.BKRSTN_BP;
-            if (reg >= 0 && WriteWord(AddressPointerMax, reg)) {
+            int reg = ReadWord((int)Regs.REG0) & ~(int)Reg0.BKRSTN_BP;
+            if (reg >= 0 && WriteWord((int)Regs.REG0, reg)) {
                 Thread.Sleep(100);
-                if (WriteWord(AddressPointerMax, reg | (int)Reg0.BKRSTN_BP)) {
+                if (WriteWord((int)Regs.REG0, reg | (int)Reg0.BKRSTN_BP)) {
                     PublishMessage(MsgType.Verbose, "DebugReset successful!");
                     Thread.Sleep(500);
                     return true;
