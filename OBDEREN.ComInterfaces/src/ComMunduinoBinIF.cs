@@ -194,11 +194,11 @@ namespace OBDEREN.ComInterfaces
             {
                 var rxCmd = (Command)(byte)ReadByte();
 
-                var nBlocks = (ushort)ReadByte();
-                nBlocks = (ushort)((nBlocks << 8) | (ushort)ReadByte());
+                var nSamples = (ushort)ReadByte();
+                nSamples = (ushort)((nSamples << 8) | (ushort)ReadByte());
 
-                // Each sample takes two bytes, so nBlocks samples means nBlocks*2 bytes.
-                var buf = ReadBlocking(nBlocks*2) ?? new byte[0];
+                // Each sample takes two bytes, so a block of nSamples samples takes nSamples*2 bytes.
+                var buf = ReadBlocking(nSamples*2) ?? new byte[0];
 
                 var lsb = buf.Where((element, i) => i%2 == 0);
                 var msb = buf.Where((element, i) => i%2 != 0);
@@ -213,14 +213,14 @@ namespace OBDEREN.ComInterfaces
 
                 // A short block means the stream is out of step, so the loop stops rather than
                 // read further blocks.
-                if (msblsb.Length != nBlocks)
+                if (msblsb.Length != nSamples)
                 {
-                    PublishMessage(MsgType.Error, "ReadFifo: Wrong number of samples received. Expected:{0}, received:{1}", nBlocks, msblsb.Length);
-                    nBlocks = (ushort) msblsb.Length;
+                    PublishMessage(MsgType.Error, "ReadFifo: Wrong number of samples received. Expected:{0}, received:{1}", nSamples, msblsb.Length);
+                    nSamples = (ushort) msblsb.Length;
                     nok = true;
                 }
 
-                cnt += nBlocks;
+                cnt += nSamples;
 
                 if (rxCmd != Command.CmdRdFifo)
                 {
